@@ -72,7 +72,7 @@ namespace RevitLiteShare.Format
                     geometry = candidate;
                 // A template writes normalized positions and normals. The node's translation and
                 // scale put the vertices back where they were.
-                var positions = template?.Positions ?? p.Vertices;
+                var positions = (IList<float>)template?.Positions ?? p.Vertices;
                 if (template != null) normals = template.Normals;
                 int posAccessor = geometry?.Position ?? -1;
                 int normalAccessor = geometry?.Normal ?? -1;
