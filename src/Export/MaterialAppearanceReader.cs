@@ -258,7 +258,7 @@ namespace RevitLiteShare.Export
                     // 偏移从英尺换算成米，再按贴图重复一次的尺寸归一化。
                     OffsetX = (offsetX ?? 0) * 0.3048 / localWidth,
                     OffsetY = (offsetY ?? 0) * 0.3048 / localHeight,
-                    AngleRadians = angle ?? 0
+                    AngleRadians = (angle ?? 0) * Math.PI / 180
                 };
                 lock (TextureCache)
                 {
