@@ -51,11 +51,7 @@ namespace RevitLiteShare.Settings
                 if (File.Exists(FilePath)) s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath), _json);
             }
             catch (Exception ex) { Diag.Log(ex, "读取设置"); }
-            s ??= new AppSettings();
-            if (string.IsNullOrWhiteSpace(s.ServerUrl)) s.ServerUrl = DefaultServerUrl;
-            if (!Enum.IsDefined(s.Level)) s.Level = LightweightLevel.Medium;
-            if (!Enum.IsDefined(s.ExportScope)) s.ExportScope = ModelExportScope.WholeModel;
-            return s;
+            return s ?? new AppSettings();
         }
 
         /// <summary>Failures are logged, not thrown: callers save from UI handlers.</summary>
