@@ -17,7 +17,7 @@ namespace RevitLiteShare.Tests
         private readonly string _url;
         private readonly List<int> _puts = new List<int>();
         private string _missing = "[0,1,2]";
-        private Func<int, int> _chunkStatus = attempt => 200;
+        private Func<int, int, int> _chunkStatus = (index, attempt) => 200;
         private int _initStatus = 200;
         private readonly string _file = Path.GetTempFileName();
 
@@ -52,7 +52,7 @@ namespace RevitLiteShare.Tests
                 {
                     int index = int.Parse(path.Substring(path.LastIndexOf('/') + 1));
                     _puts.Add(index);
-                    status = _chunkStatus(_puts.FindAll(i => i == index).Count);
+                    status = _chunkStatus(index, _puts.FindAll(i => i == index).Count);
                     if (status != 200) body = "{\"error\":\"chunk refused\",\"code\":\"CHUNK\"}";
                 }
                 else if (path.EndsWith("/complete")) body = "{\"model\":{\"id\":\"m1\",\"numBlocks\":2,\"fileSize\":250}}";
@@ -79,12 +79,12 @@ namespace RevitLiteShare.Tests
         [Fact]
         public async Task AFailedChunkIsRetriedButA400IsNot()
         {
-            _chunkStatus = attempt => attempt < 3 ? 503 : 200;
+            _chunkStatus = (index, attempt) => index == 0 && attempt < 3 ? 503 : 200;
             await Upload();
             Assert.Equal(new[] { 0, 0, 0, 1, 2 }, _puts);
 
             _puts.Clear();
-            _chunkStatus = attempt => 400;
+            _chunkStatus = (index, attempt) => 400;
             var ex = await Assert.ThrowsAsync<ApiException>(Upload);
             Assert.Equal(new[] { 0 }, _puts);
             Assert.Equal("CHUNK", ex.Code);
