@@ -57,7 +57,7 @@ namespace RevitLiteShare.Tests
             var host = BimsFile.Read(exported[0].BimsPath);
             Assert.Equal(3, exported[0].Stats.ElementCount);
             Assert.Equal(3, host.Properties.EnumerateObject().Count());
-            Assert.Contains(host.Glbs.SelectMany(g => g.GetProperty("materials").EnumerateArray()),
+            Assert.Contains(host.Blocks.SelectMany(g => g.Glb.GetProperty("materials").EnumerateArray()),
                 m => m.GetProperty("pbrMetallicRoughness").GetProperty("baseColorFactor")[0].GetDouble() > 0.5);
 
             using var api = await _fx.LoginAsync();
@@ -93,24 +93,43 @@ namespace RevitLiteShare.Tests
         }
 
         [Fact]
-        public void J4_RenderModelExportMarksTheIndexAndCarriesLampData()
+        public void J4_RenderModelExportNamesNodesByIfcGuidAndWritesRenderHints()
         {
-            var doc = Models.Tower();
-            var lamp = doc.Add(new Material { Name = "Lamp", Color = new Color(255, 255, 255) });
-            doc.Add(new Element
-            {
-                Name = "Downlight 3000K", Category = new Category((BuiltInCategory)(-2001120), "照明设备"),
-                LevelId = new FilteredElementCollector(doc).OfClass(typeof(Level)).First().Id,
-                Geometry = new GeometryElement(Solid.Box(new XYZ(5, 5, 10), new XYZ(6, 6, 11), lamp.Id))
-            });
-            var exported = Export(doc, new ExportOptions { RenderByDefault = true }, rows => rows[1].Selected = false);
-            var bims = BimsFile.Read(exported.Single().BimsPath);
-            Assert.Contains("\"renderByDefault\":true", bims.Index.GetRawText());
-            var extras = bims.Glbs.SelectMany(g => g.GetProperty("nodes").EnumerateArray())
-                .Where(n => n.TryGetProperty("extras", out var x) && x.TryGetProperty("rlsFixture", out _))
-                .Select(n => n.GetProperty("extras")).Single();
-            Assert.Equal(3000, extras.GetProperty("rlsLampKelvin").GetInt32());
-            Assert.Equal("round", extras.GetProperty("rlsLampShape").GetString());
+            var doc = new Document("R.rvt");
+            var level = doc.Add(new Level { Name = "1F" });
+            var red = doc.Add(new Material { Name = "Red", Color = new Color(200, 0, 0) });
+            var glass = doc.Add(new Material { Name = "Glass 玻璃", Color = new Color(180, 200, 220), Transparency = 60 });
+            var lamp = Models.Box(doc, "灯", level, new XYZ(0, 0, 9), new XYZ(4, 1, 10), red);
+            lamp.Category = new Category(BuiltInCategory.OST_LightingFixtures, "照明设备");
+            lamp.TypeId = doc.Add(new FamilySymbol { FamilyName = "LED 灯带", Name = "4000K 型" }).Id;
+            lamp.Parameters.Add(new Parameter((BuiltInParameter)(-1010503), "光通量", 1200.0));
+            var pipe = Models.Box(doc, "管", level, new XYZ(0, 2, 0), new XYZ(10, 3, 1), red);
+            pipe.Category = new Category(BuiltInCategory.OST_PipeCurves, "管道");
+            var window = Models.Box(doc, "窗", level, new XYZ(0, 5, 0), new XYZ(3, 5.2, 2), glass);
+            window.Geometry.OfType<Solid>().First().Faces.Cast<Face>().First().MaterialElementId = red.Id;
+
+            var result = Export(doc, new ExportOptions { RenderByDefault = true, Level = LightweightLevel.Fine }).Single();
+            Assert.Null(result.Error);
+            var bims = BimsFile.Read(result.BimsPath);
+            var (index, blocks) = (bims.Index, bims.Blocks);
+
+            Assert.True(index.GetProperty("renderByDefault").GetBoolean());
+            Assert.Equal("Fine", index.GetProperty("exportLevel").GetString());
+            var glb = blocks.Single().Glb;
+            var nodes = glb.GetProperty("nodes").EnumerateArray().ToDictionary(n => n.GetProperty("name").GetString());
+            string l = IfcGuid.FromElement(lamp), p = IfcGuid.FromElement(pipe), w = IfcGuid.FromElement(window);
+            Assert.Equal(new[] { l, p, w, w + "@@1" }.OrderBy(s => s, StringComparer.Ordinal), nodes.Keys.OrderBy(s => s, StringComparer.Ordinal));
+
+            var lampExtras = nodes[l].GetProperty("extras");
+            Assert.Equal((true, "linear", 4000, 1200, "m:" + red.Id.Value), (lampExtras.GetProperty("rlsFixture").GetBoolean(), lampExtras.GetProperty("rlsLampShape").GetString(),
+                lampExtras.GetProperty("rlsLampKelvin").GetInt32(), lampExtras.GetProperty("rlsLampLumens").GetInt32(), lampExtras.GetProperty("rlsMaterialId").GetString()));
+            Assert.Equal("metal", nodes[p].GetProperty("extras").GetProperty("rlsSurface").GetString());
+            Assert.False(nodes[p].GetProperty("extras").TryGetProperty("rlsFixture", out _));
+            var pane = nodes[w + "@@1"];
+            Assert.Equal(("glass", "Glass 玻璃"), (pane.GetProperty("extras").GetProperty("rlsSurface").GetString(), pane.GetProperty("extras").GetProperty("rlsMaterialName").GetString()));
+            var mat = glb.GetProperty("materials")[glb.GetProperty("meshes")[pane.GetProperty("mesh").GetInt32()].GetProperty("primitives")[0].GetProperty("material").GetInt32()];
+            Assert.Equal("BLEND", mat.GetProperty("alphaMode").GetString());
+            Assert.Equal(0.4f, mat.GetProperty("pbrMetallicRoughness").GetProperty("baseColorFactor")[3].GetSingle(), 3);
         }
 
         [Fact]
