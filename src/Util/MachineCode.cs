@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -8,7 +7,7 @@ namespace RevitLiteShare.Util
 {
     /// <summary>
     /// A stable id of this computer, derived from machine-level facts only, so reinstalling the
-    /// add-in keeps it: Windows' MachineGuid, else /etc/machine-id, else the machine name.
+    /// add-in keeps it: Windows' MachineGuid, else the machine name.
     /// </summary>
     public static class MachineCode
     {
@@ -35,12 +34,6 @@ namespace RevitLiteShare.Util
                     using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                     using (var key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                         if (key?.GetValue("MachineGuid") is string guid && guid.Trim().Length > 0) return "win:" + guid;
-                }
-                foreach (string file in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
-                {
-                    if (!File.Exists(file)) continue;
-                    string text = File.ReadAllText(file).Trim();
-                    if (text.Length > 0) return "unix:" + text;
                 }
             }
             catch { /* fall back to the machine name */ }
