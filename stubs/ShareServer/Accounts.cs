@@ -34,16 +34,6 @@ namespace ShareServer
         private readonly Dictionary<string, (string Code, DateTime Expires)> _codes = new Dictionary<string, (string, DateTime)>();
         private readonly List<Order> _orders = new List<Order>();
 
-        /// <summary>Test-only: the one way an order becomes paid. It grants nothing.</summary>
-        public void MarkOrderPaid(string orderId)
-        {
-            lock (_gate)
-            {
-                var o = _orders.FirstOrDefault(x => x.Id == orderId) ?? throw new KeyNotFoundException(orderId);
-                o.Status = "paid";
-            }
-        }
-
         private void AddUser(string username, string password, string phone, string company)
         {
             _users[username] = new User { Username = username, Password = password, Phone = phone, Company = company };
@@ -236,7 +226,6 @@ namespace ShareServer
         private JsonObject DeleteOrder(User u, string id)
         {
             Order o = FindOrder(u, id);
-            if (o.Status == "paid") throw new ApiError(409, "ORDER_PAID", "已开通的订单不能删除");
             _orders.Remove(o);
             return new JsonObject { ["ok"] = true };
         }
