@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
             XYZ Rot(XYZ v) => v * c + k.CrossProduct(v) * s + k * (k.DotProduct(v) * (1 - c));
             return new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ) };
         }
-        private double Determinant => BasisX.CrossProduct(BasisY).DotProduct(BasisZ);
+        internal double Determinant => BasisX.CrossProduct(BasisY).DotProduct(BasisZ);
         public bool IsIdentity => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) &&
                                   BasisZ.IsAlmostEqualTo(XYZ.BasisZ) && Origin.IsAlmostEqualTo(XYZ.Zero);
         public Transform Inverse
@@ -349,8 +349,10 @@ namespace Autodesk.Revit.DB
             }
             return list;
         }
+        /// <summary>A mirroring transform (negative determinant) swaps corners 1 and 2 of each triangle, so it stays outward-facing.</summary>
         internal override GeometryObject Transformed(Transform t) =>
-            new Mesh(_vertices.Select(t.OfPoint).ToList(), _indices, _normals?.Select(n => t.OfVector(n).Normalize()).ToList()) { MaterialElementId = MaterialElementId };
+            new Mesh(_vertices.Select(t.OfPoint).ToList(), t.Determinant < 0 ? _indices.Select((_, i) => _indices[i - i % 3 + (3 - i % 3) % 3]).ToArray() : _indices,
+                _normals?.Select(n => t.OfVector(n).Normalize()).ToList()) { MaterialElementId = MaterialElementId };
         internal override IEnumerable<XYZ> Points() => _vertices;
     }
 

@@ -121,8 +121,8 @@ namespace ShareServer
         private void CheckCode(string key, string typed)
         {
             bool ok = _codes.TryGetValue(key, out var c) && c.Expires > DateTime.UtcNow && c.Code == (typed ?? "").Trim();
-            _codes.Remove(key);
             if (!ok) throw Bad("VERIFY_CODE_INVALID", "验证码错误或已过期");
+            _codes.Remove(key);
         }
 
         private static string CheckPhone(string phone)

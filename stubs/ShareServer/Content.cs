@@ -223,6 +223,22 @@ namespace ShareServer
             return new Reply { ContentType = "image/png", Body = new PngByteQRCode(data).GetGraphic(8) };
         }
 
+        /// <summary>Public: the page a share's url opens, a plain summary of the share (no viewer, no download).</summary>
+        private Reply SharePage(string code)
+        {
+            Share s = _shares.FirstOrDefault(x => x.Code == code) ?? throw NotFound("分享");
+            if (s.Revoked) throw new ApiError(410, "SHARE_REVOKED", "分享已撤销");
+            if (s.ExpiresAt <= DateTime.UtcNow) throw new ApiError(410, "SHARE_EXPIRED", "分享已过期");
+            static string H(string text) => System.Net.WebUtility.HtmlEncode(text);
+            var page = new System.Text.StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>" + H(s.Title ?? s.Code)
+                + "</title></head><body><h1>" + H(s.Title ?? s.Code) + "</h1><table><tr><th>模型</th><th>块</th><th>构件</th><th>大小 (字节)</th></tr>");
+            foreach (Model m in s.ModelIds.Select(id => _models.FirstOrDefault(x => x.Id == id)).Where(m => m != null))
+                page.Append("<tr><td>" + H(m.Name) + "</td><td>" + m.NumBlocks + "</td><td>" + m.NumElements + "</td><td>" + m.Size + "</td></tr>");
+            page.Append("</table><p>有效期：" + (s.ExpiresAt.HasValue ? Iso(s.ExpiresAt.Value) : "永久有效") + "</p><p>"
+                + (s.AllowDownload ? "允许下载" : "不允许下载") + "</p></body></html>");
+            return new Reply { ContentType = "text/html; charset=utf-8", Body = System.Text.Encoding.UTF8.GetBytes(page.ToString()) };
+        }
+
         private Issue FindIssue(User u, string id) =>
             _issues.FirstOrDefault(i => i.Id == id && i.Username == u.Username) ?? throw NotFound("问题");
 

@@ -1,4 +1,5 @@
-// Stand-in for the RevitLiteShare share server: console entry point. Port from --port N or SHARESERVER_PORT (default 5080).
+// Stand-in for the RevitLiteShare share server: console entry point. Port from --port N or SHARESERVER_PORT (default 5080);
+// the registration check from --verify sms|captcha (default captcha).
 namespace ShareServer
 {
     internal static class Program
@@ -13,7 +14,10 @@ namespace ShareServer
 
             using (ShareServerHost host = ShareServerHost.Start(port))
             {
-                Console.WriteLine("Share server stand-in listening on " + host.Url + " and http://localhost:" + port);
+                at = Array.IndexOf(args, "--verify");
+                if (at >= 0 && at + 1 < args.Length) host.VerifyChannel = args[at + 1];
+                Console.WriteLine("Share server stand-in listening on " + host.Url + " and http://localhost:" + port
+                    + "; registration check: " + host.VerifyChannel);
                 Console.WriteLine("Demo user: " + ShareServerHost.DemoUsername + " / " + ShareServerHost.DemoPassword
                     + " (phone " + ShareServerHost.DemoPhone + "). No licence is ever granted. Ctrl+C stops.");
                 var stop = new ManualResetEventSlim();

@@ -144,6 +144,7 @@ namespace ShareServer
             if (Is(r, "POST", "api/password-reset/code", out a)) return Ok(SendResetCode(r.Json));
             if (Is(r, "POST", "api/password-reset", out a)) return Ok(ResetPassword(r.Json));
             if (Is(r, "GET", "api/shares/*/qr.png", out a)) return SharePng(a[0], r.BaseUrl);
+            if (Is(r, "GET", "s/*", out a)) return SharePage(a[0]);
 
             if (r.Path.Length < 2 || r.Path[0] != "api" || r.Path[1] != "plugin") throw NotFound("接口");
             User u = Authenticate(r.Token);
