@@ -459,8 +459,8 @@ namespace RevitLiteShare.Export
                 Outline paper = viewport.GetBoxOutline();
                 XYZ center = viewport.GetBoxCenter();
                 XYZ cropCenter = crop.Transform.OfPoint((crop.Min + crop.Max) * .5);
-                double angle = viewport.Rotation == ViewportRotation.Counterclockwise ? -Math.PI / 2
-                    : viewport.Rotation == ViewportRotation.Clockwise ? Math.PI / 2 : 0;
+                double angle = viewport.Rotation == ViewportRotation.Counterclockwise ? Math.PI / 2
+                    : viewport.Rotation == ViewportRotation.Clockwise ? -Math.PI / 2 : 0;
                 double cos = Math.Cos(angle), sin = Math.Sin(angle);
                 // Turns a paper-space offset into a model offset: rotate by the viewport's quarter
                 // turn, multiply by the view scale, then lay it along the crop box axes.

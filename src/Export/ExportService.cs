@@ -157,7 +157,7 @@ namespace RevitLiteShare.Export
                         throw new InvalidOperationException("没有提取到任何几何，可能模型为空或全部构件被精度阈值剔除");
 
                     onProgress?.Invoke($"正在打包「{unit.Name}」", slot + span * 0.7);
-                    string fileName = SanitizeFileName(unit.Name) + ".bims";
+                    string fileName = i + "_" + SanitizeFileName(unit.Name) + ".bims";
                     result.BimsPath = Path.Combine(tempDir, fileName);
                     var pack = System.Diagnostics.Stopwatch.StartNew();
                     // The origin offset is passed in metres (feet × 0.3048), together with the

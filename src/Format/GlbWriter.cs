@@ -180,9 +180,10 @@ namespace RevitLiteShare.Format
                 // hold textured parts, so reused geometry never gets one.
                 if (uvAccessor >= 0 && p.Texture?.Data != null && p.Texture.Data.Length > 0)
                 {
-                    // Without a Key, images are told apart only by MIME type and byte length.
+                    // Without a Key, images are told apart by MIME type and a hash of their bytes.
                     // Equal keys embed the image once.
-                    string tk = p.Texture.Key ?? p.Texture.MimeType + ":" + p.Texture.Data.Length;
+                    string tk = p.Texture.Key ?? p.Texture.MimeType + ":"
+                        + Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(p.Texture.Data));
                     if (!textureIndex.TryGetValue(tk, out textureIdx))
                     {
                         AlignTo4(bin);

@@ -1255,8 +1255,10 @@ namespace RevitLiteShare.UI
         private static string FormatDuration(double seconds)
         {
             // 45.25 gives "45.3 秒", and a negative value gives "0.0 秒". 125 gives "2 分 05 秒".
-            if (seconds < 60) return Math.Max(0, seconds).ToString("0.0") + " 秒";
-            return Math.Floor(seconds / 60).ToString("0") + " 分 " + (seconds % 60).ToString("00") + " 秒";
+            // From 59.95 on, "0.0" would show 60.0, so the minute form takes over there.
+            if (seconds < 59.95) return Math.Max(0, seconds).ToString("0.0") + " 秒";
+            double whole = Math.Round(seconds, MidpointRounding.AwayFromZero);
+            return Math.Floor(whole / 60).ToString("0") + " 分 " + (whole % 60).ToString("00") + " 秒";
         }
 
         private void BackToSetup() => ShowPanel(SetupPanel);

@@ -68,6 +68,17 @@ namespace RevitLiteShare.Tests
             using var http = new HttpClient();
             byte[] qr = await http.GetByteArrayAsync(_fx.Server.Url + share.QrPath);
             Assert.Equal((byte)'P', qr[1]);
+
+            // Two instances of Site.rvt beside a link titled "Site (1).rvt": two units named "Site (1)", each with its own package.
+            var twice = Models.Tower();
+            var site = new FilteredElementCollector(twice).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().First().GetLinkDocument();
+            var copy = new Document("Site (1).rvt");
+            Models.Box(copy, "Shed", copy.Add(new Level { Name = "Site" }), XYZ.Zero, new XYZ(1, 1, 1), null);
+            twice.Add(new RevitLinkInstance(copy, Transform.Identity));
+            twice.Add(new RevitLinkInstance(site, Transform.Identity));
+            var packages = Export(twice, new ExportOptions());
+            Assert.Equal(2, packages.Count(e => e.Unit.Name == "Site (1)"));
+            Assert.Equal(4, packages.Select(e => e.BimsPath).Distinct().Count());
         }
 
         [Fact]
