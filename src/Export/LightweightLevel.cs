@@ -1,5 +1,3 @@
-using RevitLiteShare.Util;
-
 namespace RevitLiteShare.Export
 {
     /// <summary>
