@@ -47,14 +47,7 @@ namespace RevitLiteShare.Export
 			get
 			{
 				// The resolver is created only on first use.
-				object obj = _colorsLazy;
-				if (obj == null)
-				{
-					ColorResolver colorResolver = new ColorResolver(_doc);
-					_colorsLazy = colorResolver;
-					obj = colorResolver;
-				}
-				return (ColorResolver)obj;
+				return _colorsLazy ??= new ColorResolver(_doc);
 			}
 		}
 
@@ -89,8 +82,8 @@ namespace RevitLiteShare.Export
 
 		public List<ElementGeometry> Harvest(Action<int, int> onProgress = null, Func<bool> isCancelled = null)
 		{
-			List<Element> list = CollectCandidates();
-			List<ElementGeometry> list2 = new List<ElementGeometry>(list.Count);
+			List<Element> candidates = CollectCandidates();
+			List<ElementGeometry> result = new List<ElementGeometry>(candidates.Count);
 			_isCancelled = isCancelled;
 			Options options = new Options
 			{
@@ -98,20 +91,20 @@ namespace RevitLiteShare.Export
 				IncludeNonVisibleObjects = false,
 				DetailLevel = _opts.DetailLevel
 			};
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < candidates.Count; i++)
 			{
 				if (isCancelled != null && isCancelled())
 				{
 					break;
 				}
-				Element element = list[i];
+				Element element = candidates[i];
 				try
 				{
 					ElementGeometry elementGeometry = HarvestElement(element, options);
 					// Elements that yield no mesh parts are left out of the result.
 					if (elementGeometry != null && elementGeometry.Parts.Count > 0)
 					{
-						list2.Add(elementGeometry);
+						result.Add(elementGeometry);
 					}
 				}
 				catch (Exception ex)
@@ -123,31 +116,31 @@ namespace RevitLiteShare.Export
 				}
 				// Progress is reported every 16 elements and always for the last one, so callers
 				// see the final count.
-				if (onProgress != null && (i % 16 == 0 || i == list.Count - 1))
+				if (onProgress != null && (i % 16 == 0 || i == candidates.Count - 1))
 				{
-					onProgress(i + 1, list.Count);
+					onProgress(i + 1, candidates.Count);
 				}
 			}
 			_isCancelled = null;
-			return list2;
+			return result;
 		}
 
 		public List<XYZ> CollectCenters(Func<bool> isCancelled = null)
 		{
-			List<XYZ> list = new List<XYZ>();
+			List<XYZ> centers = new List<XYZ>();
 			foreach (Element candidate in CollectCandidates())
 			{
 				if (isCancelled != null && isCancelled())
 				{
 					break;
 				}
-				XYZ xYZ = CenterOf(candidate);
-				if (xYZ != null)
+				XYZ center = CenterOf(candidate);
+				if (center != null)
 				{
-					list.Add(xYZ);
+					centers.Add(center);
 				}
 			}
-			return list;
+			return centers;
 		}
 
 		private XYZ CenterOf(Element e)
@@ -165,53 +158,53 @@ namespace RevitLiteShare.Export
 			{
 				return null;
 			}
-			double num = double.MaxValue;
-			double num2 = double.MaxValue;
-			double num3 = double.MaxValue;
-			double num4 = double.MinValue;
-			double num5 = double.MinValue;
-			double num6 = double.MinValue;
-			bool result = false;
-			foreach (XYZ item in Corners(boundingBoxXYZ))
+			double minX = double.MaxValue;
+			double minY = double.MaxValue;
+			double minZ = double.MaxValue;
+			double maxX = double.MinValue;
+			double maxY = double.MinValue;
+			double maxZ = double.MinValue;
+			bool found = false;
+			foreach (XYZ corner in Corners(boundingBoxXYZ))
 			{
 				// Each corner goes through the box's own transform, then the unit transform, so a
 				// rotated box still gets correct axis-aligned extents. Corners with a NaN
 				// coordinate are skipped; if all are skipped there is no centre.
-				XYZ val = _unitTransform.OfPoint((boundingBoxXYZ.Transform != null) ? boundingBoxXYZ.Transform.OfPoint(item) : item);
-				if (!double.IsNaN(val.X) && !double.IsNaN(val.Y) && !double.IsNaN(val.Z))
+				XYZ point = _unitTransform.OfPoint((boundingBoxXYZ.Transform != null) ? boundingBoxXYZ.Transform.OfPoint(corner) : corner);
+				if (!double.IsNaN(point.X) && !double.IsNaN(point.Y) && !double.IsNaN(point.Z))
 				{
-					if (val.X < num)
+					if (point.X < minX)
 					{
-						num = val.X;
+						minX = point.X;
 					}
-					if (val.Y < num2)
+					if (point.Y < minY)
 					{
-						num2 = val.Y;
+						minY = point.Y;
 					}
-					if (val.Z < num3)
+					if (point.Z < minZ)
 					{
-						num3 = val.Z;
+						minZ = point.Z;
 					}
-					if (val.X > num4)
+					if (point.X > maxX)
 					{
-						num4 = val.X;
+						maxX = point.X;
 					}
-					if (val.Y > num5)
+					if (point.Y > maxY)
 					{
-						num5 = val.Y;
+						maxY = point.Y;
 					}
-					if (val.Z > num6)
+					if (point.Z > maxZ)
 					{
-						num6 = val.Z;
+						maxZ = point.Z;
 					}
-					result = true;
+					found = true;
 				}
 			}
-			if (!result)
+			if (!found)
 			{
 				return null;
 			}
-			return new XYZ((num + num4) / 2.0, (num2 + num5) / 2.0, (num3 + num6) / 2.0);
+			return new XYZ((minX + maxX) / 2.0, (minY + maxY) / 2.0, (minZ + maxZ) / 2.0);
 		}
 
 		private static IEnumerable<XYZ> Corners(BoundingBoxXYZ bb)
@@ -230,16 +223,16 @@ namespace RevitLiteShare.Export
 
 		private List<Element> CollectCandidates()
 		{
-			List<Element> candidates = Enumerable.ToList(from e in ((_opts.Scope == ModelExportScope.Active3DView && IsValidElementId(_activeViewId)) ? new FilteredElementCollector(_doc, _activeViewId) : new FilteredElementCollector(_doc)).WhereElementIsNotElementType().WhereElementIsViewIndependent()
+			List<Element> candidates = (from e in ((_opts.Scope == ModelExportScope.Active3DView && IsValidElementId(_activeViewId)) ? new FilteredElementCollector(_doc, _activeViewId) : new FilteredElementCollector(_doc)).WhereElementIsNotElementType().WhereElementIsViewIndependent()
 				where KeepCandidate(e)
-				select e);
+				select e).ToList();
 			// Sub-regions and subdivisions are appended before the scope filter so they pass the
 			// same level or box test as everything else.
 			AddHostedSiteSubRegions(candidates);
 			AddToposolidSubdivisions(candidates);
-			return Enumerable.ToList(from e in candidates
+			return (from e in candidates
 				where IsInsideExportScope(e)
-				select e);
+				select e).ToList();
 			bool KeepCandidate(Element e)
 			{
 				if (_opts.SkipImportedCad && e is ImportInstance)
@@ -282,18 +275,18 @@ namespace RevitLiteShare.Export
 			// The level elevation is compared in unit-transformed space. A selection matches by
 			// trimmed name, ignoring case, or by elevation within 0.5, e.g. 10.2 matches a
 			// selection at 10.0.
-			double num = _unitTransform.OfPoint(new XYZ(0.0, 0.0, levelInfo.ElevationFt)).Z;
-			foreach (ExportLevelSelection item in selectedLevels)
+			double elevation = _unitTransform.OfPoint(new XYZ(0.0, 0.0, levelInfo.ElevationFt)).Z;
+			foreach (ExportLevelSelection selection in selectedLevels)
 			{
-				if (item == null)
+				if (selection == null)
 				{
 					continue;
 				}
-				if (!string.IsNullOrWhiteSpace(item.Name) && string.Equals(item.Name!.Trim(), levelInfo.Name.Trim(), StringComparison.CurrentCultureIgnoreCase))
+				if (!string.IsNullOrWhiteSpace(selection.Name) && string.Equals(selection.Name!.Trim(), levelInfo.Name.Trim(), StringComparison.CurrentCultureIgnoreCase))
 				{
 					return true;
 				}
-				if (Math.Abs(item.HostElevationFeet - num) <= 0.5)
+				if (Math.Abs(selection.HostElevationFeet - elevation) <= 0.5)
 				{
 					return true;
 				}
@@ -328,45 +321,45 @@ namespace RevitLiteShare.Export
 			try
 			{
 				Transform inverse = scopeBoxTransform.Inverse;
-				double num = double.MaxValue;
-				double num2 = double.MaxValue;
-				double num3 = double.MaxValue;
-				double num4 = double.MinValue;
-				double num5 = double.MinValue;
-				double num6 = double.MinValue;
-				foreach (XYZ item in Corners(boundingBoxXYZ))
+				double minX = double.MaxValue;
+				double minY = double.MaxValue;
+				double minZ = double.MaxValue;
+				double maxX = double.MinValue;
+				double maxY = double.MinValue;
+				double maxZ = double.MinValue;
+				foreach (XYZ corner in Corners(boundingBoxXYZ))
 				{
-					XYZ val = ((boundingBoxXYZ.Transform != null) ? boundingBoxXYZ.Transform.OfPoint(item) : item);
-					XYZ val2 = _unitTransform.OfPoint(val);
+					XYZ modelPoint = ((boundingBoxXYZ.Transform != null) ? boundingBoxXYZ.Transform.OfPoint(corner) : corner);
+					XYZ exportPoint = _unitTransform.OfPoint(modelPoint);
 					// Corners are taken into the scope box's local frame, and the overlap test
 					// uses inclusive bounds, so an element just touching the box counts.
-					XYZ val3 = inverse.OfPoint(val2);
-					if (val3.X < num)
+					XYZ local = inverse.OfPoint(exportPoint);
+					if (local.X < minX)
 					{
-						num = val3.X;
+						minX = local.X;
 					}
-					if (val3.Y < num2)
+					if (local.Y < minY)
 					{
-						num2 = val3.Y;
+						minY = local.Y;
 					}
-					if (val3.Z < num3)
+					if (local.Z < minZ)
 					{
-						num3 = val3.Z;
+						minZ = local.Z;
 					}
-					if (val3.X > num4)
+					if (local.X > maxX)
 					{
-						num4 = val3.X;
+						maxX = local.X;
 					}
-					if (val3.Y > num5)
+					if (local.Y > maxY)
 					{
-						num5 = val3.Y;
+						maxY = local.Y;
 					}
-					if (val3.Z > num6)
+					if (local.Z > maxZ)
 					{
-						num6 = val3.Z;
+						maxZ = local.Z;
 					}
 				}
-				return num4 >= scopeBoxMin.X && num <= scopeBoxMax.X && num5 >= scopeBoxMin.Y && num2 <= scopeBoxMax.Y && num6 >= scopeBoxMin.Z && num3 <= scopeBoxMax.Z;
+				return maxX >= scopeBoxMin.X && minX <= scopeBoxMax.X && maxY >= scopeBoxMin.Y && minY <= scopeBoxMax.Y && maxZ >= scopeBoxMin.Z && minZ <= scopeBoxMax.Z;
 			}
 			catch
 			{
@@ -382,16 +375,16 @@ namespace RevitLiteShare.Export
 				return;
 			}
 			// Ids already collected are seeded so a sub-region is never added twice.
-			HashSet<long> added = new HashSet<long>(Enumerable.Select(candidates, (Element e) => GetElementIdValue(e.Id)));
+			HashSet<long> added = new HashSet<long>(candidates.Select((Element e) => GetElementIdValue(e.Id)));
 			try
 			{
-				List<TopographySurface> list = Enumerable.ToList(Enumerable.Cast<TopographySurface>(new FilteredElementCollector(_doc).OfClass(typeof(TopographySurface))));
-				foreach (TopographySurface item in list)
+				List<TopographySurface> surfaces = new FilteredElementCollector(_doc).OfClass(typeof(TopographySurface)).Cast<TopographySurface>().ToList();
+				foreach (TopographySurface surface in surfaces)
 				{
 					bool isSiteSubRegion;
 					try
 					{
-						isSiteSubRegion = item.IsSiteSubRegion;
+						isSiteSubRegion = surface.IsSiteSubRegion;
 					}
 					catch
 					{
@@ -403,24 +396,24 @@ namespace RevitLiteShare.Export
 					{
 						continue;
 					}
-					ICollection<ElementId> collection;
+					ICollection<ElementId> subRegionIds;
 					try
 					{
-						collection = item.GetHostedSubRegionIds();
+						subRegionIds = surface.GetHostedSubRegionIds();
 					}
 					catch
 					{
 						continue;
 					}
-					if (collection == null)
+					if (subRegionIds == null)
 					{
 						continue;
 					}
-					foreach (ElementId item2 in collection)
+					foreach (ElementId subRegionId in subRegionIds)
 					{
-						if (IsValidElementId(item2) && added.Add(GetElementIdValue(item2)) && _doc.GetElement(item2) is TopographySurface item3)
+						if (IsValidElementId(subRegionId) && added.Add(GetElementIdValue(subRegionId)) && _doc.GetElement(subRegionId) is TopographySurface subRegion)
 						{
-							candidates.Add(item3);
+							candidates.Add(subRegion);
 						}
 					}
 				}
@@ -436,35 +429,35 @@ namespace RevitLiteShare.Export
 			{
 				return;
 			}
-			HashSet<long> added = new HashSet<long>(Enumerable.Select(candidates, (Element e) => GetElementIdValue(e.Id)));
+			HashSet<long> added = new HashSet<long>(candidates.Select((Element e) => GetElementIdValue(e.Id)));
 			try
 			{
-				List<Toposolid> list = Enumerable.ToList(Enumerable.Cast<Toposolid>(new FilteredElementCollector(_doc).OfClass(typeof(Toposolid))));
-				foreach (Toposolid item in list)
+				List<Toposolid> toposolids = new FilteredElementCollector(_doc).OfClass(typeof(Toposolid)).Cast<Toposolid>().ToList();
+				foreach (Toposolid toposolid in toposolids)
 				{
 					// Only top-level toposolids are scanned; subdivisions have a host id.
-					if (IsValidElementId(item.HostTopoId))
+					if (IsValidElementId(toposolid.HostTopoId))
 					{
 						continue;
 					}
-					ICollection<ElementId> collection;
+					ICollection<ElementId> subdivisionIds;
 					try
 					{
-						collection = item.GetSubDivisionIds();
+						subdivisionIds = toposolid.GetSubDivisionIds();
 					}
 					catch
 					{
 						continue;
 					}
-					if (collection == null)
+					if (subdivisionIds == null)
 					{
 						continue;
 					}
-					foreach (ElementId item2 in collection)
+					foreach (ElementId subdivisionId in subdivisionIds)
 					{
-						if (IsValidElementId(item2) && added.Add(GetElementIdValue(item2)) && _doc.GetElement(item2) is Toposolid item3)
+						if (IsValidElementId(subdivisionId) && added.Add(GetElementIdValue(subdivisionId)) && _doc.GetElement(subdivisionId) is Toposolid subdivision)
 						{
-							candidates.Add(item3);
+							candidates.Add(subdivision);
 						}
 					}
 				}
@@ -479,12 +472,12 @@ namespace RevitLiteShare.Export
 			_pendingElement = e;
 			_fallbackMaterialId = ElementId.InvalidElementId;
 			_fallbackMaterialResolved = false;
-			bool flag = IsLegacySiteSubRegion(e);
+			bool isLegacySubRegion = IsLegacySiteSubRegion(e);
 			// 0.016404… ft is 5 mm (×0.3048). It lifts a legacy sub-region above the host surface
 			// it coincides with.
-			_surfaceLiftFt = ((!flag) ? 0.0 : 0.016404199475065617);
-			GeometryElement val;
-			if (flag)
+			_surfaceLiftFt = isLegacySubRegion ? 0.016404199475065617 : 0.0;
+			GeometryElement geometry;
+			if (isLegacySubRegion)
 			{
 				Options options = new Options
 				{
@@ -492,25 +485,25 @@ namespace RevitLiteShare.Export
 					IncludeNonVisibleObjects = true,
 					DetailLevel = geoOpts.DetailLevel
 				};
-				val = e.get_Geometry(options);
-				if ((object)val == null)
+				geometry = e.get_Geometry(options);
+				if (geometry is null)
 				{
-					val = e.get_Geometry(geoOpts);
+					geometry = e.get_Geometry(geoOpts);
 				}
 			}
 			else
 			{
-				val = GetGeometryWithMechanicalFallback(e, geoOpts);
+				geometry = GetGeometryWithMechanicalFallback(e, geoOpts);
 			}
-			if ((object)val == null)
+			if (geometry is null)
 			{
-				if (flag)
+				if (isLegacySubRegion)
 				{
-					ElementGeometry elementGeometry = HarvestLegacySiteSubRegionFromHost((TopographySurface)e, geoOpts);
-					if (elementGeometry != null)
+					ElementGeometry recovered = HarvestLegacySiteSubRegionFromHost((TopographySurface)e, geoOpts);
+					if (recovered != null)
 					{
 						RecoveredSiteSubRegions++;
-						return elementGeometry;
+						return recovered;
 					}
 					MissingSiteSubRegions++;
 				}
@@ -519,22 +512,22 @@ namespace RevitLiteShare.Export
 			}
 			_pendingOverride = Colors.Resolve(e);
 			Dictionary<long, MeshPart> byMaterial = new Dictionary<long, MeshPart>();
-			double val2 = StandardMepTessellationLod(e);
+			double categoryLod = StandardMepTessellationLod(e);
 			// The larger of the user LOD and the category minimum wins; pipe and insulation get at
 			// least 0.7 when rendering by default.
-			double num = Math.Max(_opts.TessellationLod, val2);
+			double lod = Math.Max(_opts.TessellationLod, categoryLod);
 			if (_opts.RenderByDefault)
 			{
 				string renderCategory = GetRenderCategory(e.Category);
 				if (renderCategory == "pipe" || renderCategory == "insulation")
 				{
-					num = Math.Max(num, 0.7);
+					lod = Math.Max(lod, 0.7);
 				}
 			}
 			// Reset here because GetOrCreatePart sets it whenever an override colours a part; it
 			// decides which counter below is bumped, once per element.
 			_overrideUsed = false;
-			CollectGeometry(val, Transform.Identity, byMaterial, num);
+			CollectGeometry(geometry, Transform.Identity, byMaterial, lod);
 			// A cancelled collection can leave parts half-filled; returning null discards them.
 			if (_isCancelled != null && _isCancelled())
 			{
@@ -542,13 +535,13 @@ namespace RevitLiteShare.Export
 			}
 			if (byMaterial.Count == 0)
 			{
-				if (flag)
+				if (isLegacySubRegion)
 				{
-					ElementGeometry elementGeometry2 = HarvestLegacySiteSubRegionFromHost((TopographySurface)e, geoOpts);
-					if (elementGeometry2 != null)
+					ElementGeometry recovered = HarvestLegacySiteSubRegionFromHost((TopographySurface)e, geoOpts);
+					if (recovered != null)
 					{
 						RecoveredSiteSubRegions++;
-						return elementGeometry2;
+						return recovered;
 					}
 					MissingSiteSubRegions++;
 				}
@@ -567,7 +560,7 @@ namespace RevitLiteShare.Export
 				}
 			}
 			LevelInfo levelInfo = ResolveLevel(e);
-			ElementGeometry elementGeometry3 = new ElementGeometry
+			ElementGeometry result = new ElementGeometry
 			{
 				Guid = IfcGuid.FromElement(e),
 				Name = SafeName(e),
@@ -576,16 +569,16 @@ namespace RevitLiteShare.Export
 				LevelName = levelInfo.Name,
 				LevelElevationM = levelInfo.ElevationM
 			};
-			elementGeometry3.Parts.AddRange(byMaterial.Values);
-			if (elementGeometry3.RenderCategory == "fixture")
+			result.Parts.AddRange(byMaterial.Values);
+			if (result.RenderCategory == "fixture")
 			{
-				ReadFixtureAppearance(e, elementGeometry3);
+				ReadFixtureAppearance(e, result);
 			}
 			if (_opts.IncludeProperties)
 			{
-				elementGeometry3.Properties = PropertyExtractor.Extract(e, _doc);
+				result.Properties = PropertyExtractor.Extract(e, _doc);
 			}
-			return elementGeometry3;
+			return result;
 		}
 
 		private double StandardMepTessellationLod(Element e)
@@ -594,16 +587,16 @@ namespace RevitLiteShare.Export
 			{
 				return 0.0;
 			}
-			BuiltInCategory val;
+			long categoryId;
 			try
 			{
-				val = (BuiltInCategory)GetCategoryIdValue(e.Category);
+				categoryId = GetCategoryIdValue(e.Category);
 			}
 			catch
 			{
 				return 0.0;
 			}
-			return (long)val switch
+			return categoryId switch
 			{
 				-2008132L or -2008124L or -2008123L or -2008122L or -2008050L or -2008044L or -2008020L or -2008000L => 0.65, 
 				-2008128L or -2008049L or -2008010L => 0.55, 
@@ -618,8 +611,7 @@ namespace RevitLiteShare.Export
 			{
 				return null;
 			}
-			BuiltInCategory val = (BuiltInCategory)GetCategoryIdValue(category);
-			return (long)val switch
+			return GetCategoryIdValue(category) switch
 			{
 				-2008132L or -2008128L or -2008050L or -2008049L or -2008044L => "pipe", 
 				-2008124L or -2008123L or -2008122L => "insulation", 
@@ -632,13 +624,13 @@ namespace RevitLiteShare.Export
 		{
 			try
 			{
-				ElementType val = _doc.GetElement(element.GetTypeId()) as ElementType;
-				string text = ((val != null) ? val.FamilyName : null) + " " + ((val != null) ? SafeName(val) : "") + " " + SafeName(element);
-				result.RenderLampShape = RenderHints.LampShape(text);
+				ElementType type = _doc.GetElement(element.GetTypeId()) as ElementType;
+				string nameText = type?.FamilyName + " " + ((type != null) ? SafeName(type) : "") + " " + SafeName(element);
+				result.RenderLampShape = RenderHints.LampShape(nameText);
 				// The instance parameter is tried before the type. Values outside 2200–7500 K or
 				// 20–100000 lm fall through; with no kelvin value, the name text is used.
-				result.RenderKelvin = ReadFixtureNumber(element, val, (BuiltInParameter)(-1150107), 2200.0, 7500.0, kelvin: true) ?? RenderHints.KelvinFromName(text);
-				result.RenderLumens = ReadFixtureNumber(element, val, (BuiltInParameter)(-1010503), 20.0, 100000.0, kelvin: false);
+				result.RenderKelvin = ReadFixtureNumber(element, type, (BuiltInParameter)(-1150107), 2200.0, 7500.0, kelvin: true) ?? RenderHints.KelvinFromName(nameText);
+				result.RenderLumens = ReadFixtureNumber(element, type, (BuiltInParameter)(-1010503), 20.0, 100000.0, kelvin: false);
 			}
 			catch
 			{
@@ -647,34 +639,34 @@ namespace RevitLiteShare.Export
 
 		private static int? ReadFixtureNumber(Element instance, ElementType type, BuiltInParameter id, double min, double max, bool kelvin)
 		{
-			foreach (Element item in new Element[2] { instance, type })
+			foreach (Element element in new Element[2] { instance, type })
 			{
-				Parameter val2 = ((item != null) ? item.get_Parameter(id) : null);
-				if (val2 == null || !val2.HasValue)
+				Parameter parameter = element?.get_Parameter(id);
+				if (parameter == null || !parameter.HasValue)
 				{
 					continue;
 				}
 				// Integer storage is accepted only for kelvin.
-				if (val2.StorageType == StorageType.Integer && kelvin)
+				if (parameter.StorageType == StorageType.Integer && kelvin)
 				{
-					int num = val2.AsInteger();
-					if ((double)num >= min && (double)num <= max)
+					int value = parameter.AsInteger();
+					if (value >= min && value <= max)
 					{
-						return num;
+						return value;
 					}
 				}
 				else
 				{
-					if (val2.StorageType != StorageType.Double)
+					if (parameter.StorageType != StorageType.Double)
 					{
 						continue;
 					}
 					try
 					{
-						double val3 = UnitUtils.ConvertFromInternalUnits(val2.AsDouble(), (!kelvin) ? UnitTypeId.Lumens : UnitTypeId.Kelvin);
-						if (val3 >= min && val3 <= max)
+						double converted = UnitUtils.ConvertFromInternalUnits(parameter.AsDouble(), kelvin ? UnitTypeId.Kelvin : UnitTypeId.Lumens);
+						if (converted >= min && converted <= max)
 						{
-							return (int)Math.Round(val3);
+							return (int)Math.Round(converted);
 						}
 					}
 					catch (ArgumentException)
@@ -703,10 +695,10 @@ namespace RevitLiteShare.Export
 
 		private GeometryElement GetGeometryWithMechanicalFallback(Element e, Options primary)
 		{
-			GeometryElement val = null;
+			GeometryElement geometry = null;
 			try
 			{
-				val = e.get_Geometry(primary);
+				geometry = e.get_Geometry(primary);
 			}
 			catch
 			{
@@ -717,60 +709,59 @@ namespace RevitLiteShare.Export
 			}
 			// Only mechanical equipment without usable geometry is retried at Medium, then Coarse
 			// detail. Other categories return the primary result and rethrow its failure.
-			if (!IsMechanicalEquipment(e) || HasRenderableGeometry(val))
+			if (!IsMechanicalEquipment(e) || HasRenderableGeometry(geometry))
 			{
-				return val;
+				return geometry;
 			}
-			ViewDetailLevel[] array = new ViewDetailLevel[2] { ViewDetailLevel.Medium, ViewDetailLevel.Coarse };
-			foreach (ViewDetailLevel viewDetailLevel in array)
+			foreach (ViewDetailLevel detailLevel in new[] { ViewDetailLevel.Medium, ViewDetailLevel.Coarse })
 			{
 				try
 				{
-					GeometryElement val2 = e.get_Geometry(new Options
+					GeometryElement retry = e.get_Geometry(new Options
 					{
 						ComputeReferences = false,
 						IncludeNonVisibleObjects = false,
-						DetailLevel = viewDetailLevel
+						DetailLevel = detailLevel
 					});
-					if (HasRenderableGeometry(val2))
+					if (HasRenderableGeometry(retry))
 					{
-						return val2;
+						return retry;
 					}
 				}
 				catch
 				{
 				}
 			}
-			return val;
+			return geometry;
 		}
 
 		private static bool HasRenderableGeometry(GeometryElement geo)
 		{
-			if ((object)geo == null)
+			if (geo is null)
 			{
 				return false;
 			}
-			foreach (GeometryObject current in geo)
+			foreach (GeometryObject geometryObject in geo)
 			{
-				if (current is Solid val)
+				if (geometryObject is Solid solid)
 				{
-					if (val.Faces.Size > 0)
+					if (solid.Faces.Size > 0)
 					{
 						return true;
 					}
 				}
-				else if (current is Mesh val2)
+				else if (geometryObject is Mesh mesh)
 				{
-					if (val2.NumTriangles > 0)
+					if (mesh.NumTriangles > 0)
 					{
 						return true;
 					}
 				}
-				else if (current is GeometryInstance val3)
+				else if (geometryObject is GeometryInstance instance)
 				{
 					try
 					{
-						if (HasRenderableGeometry(val3.GetInstanceGeometry()))
+						if (HasRenderableGeometry(instance.GetInstanceGeometry()))
 						{
 							return true;
 						}
@@ -785,27 +776,27 @@ namespace RevitLiteShare.Export
 
 		private void CollectGeometry(GeometryElement geo, Transform xf, Dictionary<long, MeshPart> byMaterial, double lod)
 		{
-			foreach (GeometryObject current in geo)
+			foreach (GeometryObject geometryObject in geo)
 			{
-				if (current is Solid val)
+				if (geometryObject is Solid solid)
 				{
-					if (val.Faces.Size != 0)
+					if (solid.Faces.Size != 0)
 					{
-						AppendSolid(val, xf, byMaterial, lod);
+						AppendSolid(solid, xf, byMaterial, lod);
 					}
 					continue;
 				}
-				if (current is Mesh val2)
+				if (geometryObject is Mesh mesh)
 				{
-					AppendMesh(val2, val2.MaterialElementId, xf, byMaterial, TextureProjection.XY);
+					AppendMesh(mesh, mesh.MaterialElementId, xf, byMaterial, TextureProjection.XY);
 					continue;
 				}
-				if (current is GeometryInstance val3)
+				if (geometryObject is GeometryInstance instance)
 				{
 					try
 					{
-						GeometryElement instanceGeometry = val3.GetInstanceGeometry();
-						if ((object)instanceGeometry != null)
+						GeometryElement instanceGeometry = instance.GetInstanceGeometry();
+						if (instanceGeometry is not null)
 						{
 							// GetInstanceGeometry already returns geometry in the parent's
 							// coordinates, so xf is passed on unchanged instead of being combined
@@ -829,7 +820,7 @@ namespace RevitLiteShare.Export
 			{
 				lod = _opts.CurvedSolidLod;
 			}
-			foreach (Face item in solid.Faces)
+			foreach (Face face in solid.Faces)
 			{
 				if (_isCancelled != null && _isCancelled())
 				{
@@ -838,16 +829,16 @@ namespace RevitLiteShare.Export
 				Mesh mesh;
 				try
 				{
-					mesh = item.Triangulate(lod);
+					mesh = face.Triangulate(lod);
 				}
 				catch (Exception inner)
 				{
 					// A triangulation failure is escalated and aborts the export through Harvest.
 					throw new InvalidOperationException("构件表面三角化失败：" + inner.Message, inner);
 				}
-				if ((object)mesh != null && mesh.NumTriangles != 0)
+				if (mesh is not null && mesh.NumTriangles != 0)
 				{
-					AppendMesh(mesh, item.MaterialElementId, xf, byMaterial, TextureProjection.XY, item);
+					AppendMesh(mesh, face.MaterialElementId, xf, byMaterial, TextureProjection.XY, face);
 				}
 			}
 		}
@@ -863,8 +854,8 @@ namespace RevitLiteShare.Export
 			}
 			foreach (Edge edge in solid.Edges)
 			{
-				using Curve val = edge.AsCurve();
-				if ((object)val != null && !(val is Line))
+				using Curve curve = edge.AsCurve();
+				if (curve is not null && !(curve is Line))
 				{
 					return true;
 				}
@@ -888,12 +879,12 @@ namespace RevitLiteShare.Export
 				{
 					return null;
 				}
-				IList<XYZ> obj = MeshGetNormals.Invoke(mesh, null) as IList<XYZ>;
-				if (obj == null || obj.Count != vertexCount)
+				IList<XYZ> normals = MeshGetNormals.Invoke(mesh, null) as IList<XYZ>;
+				if (normals == null || normals.Count != vertexCount)
 				{
 					return null;
 				}
-				return obj;
+				return normals;
 			}
 			catch
 			{
@@ -903,82 +894,82 @@ namespace RevitLiteShare.Export
 
 		private void AppendMesh(Mesh mesh, ElementId materialId, Transform xf, Dictionary<long, MeshPart> byMaterial, TextureProjection projection, Face projectionFace = null)
 		{
-			MeshPart orCreatePart = GetOrCreatePart(materialId, byMaterial);
-			TextureProjection textureProjection = ((orCreatePart.Texture != null && (object)projectionFace != null) ? ProjectionFor(projectionFace, xf) : projection);
-			int count = orCreatePart.Vertices.Count / 3;
+			MeshPart part = GetOrCreatePart(materialId, byMaterial);
+			TextureProjection textureProjection = ((part.Texture != null && projectionFace is not null) ? ProjectionFor(projectionFace, xf) : projection);
+			int count = part.Vertices.Count / 3;
 			IList<XYZ> vertices = mesh.Vertices;
-			int count2 = vertices.Count;
+			int vertexCount = vertices.Count;
 			int numTriangles = mesh.NumTriangles;
-			int num = orCreatePart.Vertices.Count + count2 * 3;
-			if (orCreatePart.Vertices.Capacity < num)
+			int vertexCapacity = part.Vertices.Count + vertexCount * 3;
+			if (part.Vertices.Capacity < vertexCapacity)
 			{
-				orCreatePart.Vertices.Capacity = Math.Max(num, Math.Max(4, orCreatePart.Vertices.Capacity * 2));
+				part.Vertices.Capacity = Math.Max(vertexCapacity, Math.Max(4, part.Vertices.Capacity * 2));
 			}
-			int num2 = orCreatePart.Indices.Count + numTriangles * 3;
-			if (orCreatePart.Indices.Capacity < num2)
+			int indexCapacity = part.Indices.Count + numTriangles * 3;
+			if (part.Indices.Capacity < indexCapacity)
 			{
-				orCreatePart.Indices.Capacity = Math.Max(num2, Math.Max(4, orCreatePart.Indices.Capacity * 2));
+				part.Indices.Capacity = Math.Max(indexCapacity, Math.Max(4, part.Indices.Capacity * 2));
 			}
-			if (orCreatePart.Texture != null)
+			if (part.Texture != null)
 			{
-				int num3 = orCreatePart.TexCoords.Count + count2 * 2;
-				if (orCreatePart.TexCoords.Capacity < num3)
+				int texCoordCapacity = part.TexCoords.Count + vertexCount * 2;
+				if (part.TexCoords.Capacity < texCoordCapacity)
 				{
-					orCreatePart.TexCoords.Capacity = Math.Max(num3, Math.Max(4, orCreatePart.TexCoords.Capacity * 2));
+					part.TexCoords.Capacity = Math.Max(texCoordCapacity, Math.Max(4, part.TexCoords.Capacity * 2));
 				}
 			}
 			XYZ offsetOrZero = _opts.OriginOffset ?? XYZ.Zero;
-			Transform element;
+			Transform toExport;
 			try
 			{
-				element = ((xf == null || xf.IsIdentity) ? _unitTransform : _unitTransform.Multiply(xf));
+				toExport = ((xf == null || xf.IsIdentity) ? _unitTransform : _unitTransform.Multiply(xf));
 			}
 			catch
 			{
-				element = _unitTransform;
+				toExport = _unitTransform;
 			}
-			XYZ basisX = element.BasisX;
-			XYZ basisY = element.BasisY;
-			XYZ basisZ = element.BasisZ;
-			XYZ origin = element.Origin;
-			bool flag = (object)projectionFace != null && !(projectionFace is PlanarFace);
+			XYZ basisX = toExport.BasisX;
+			XYZ basisY = toExport.BasisY;
+			XYZ basisZ = toExport.BasisZ;
+			XYZ origin = toExport.Origin;
+			bool curvedFace = projectionFace is not null && !(projectionFace is PlanarFace);
 			CylinderField cylinderField = CircularCylinder(projectionFace);
 			// Native mesh normals are only read when no analytic cylinder normal exists and the
 			// face is curved or unknown; planar faces get none unless the part already has
 			// normals.
-			IList<XYZ> list = ((cylinderField == null && (flag || (object)projectionFace == null)) ? ReadNativeVertexNormals(mesh, count2) : null);
-			bool flag2 = flag || list != null;
-			SurfaceNormals.Transform transform = null;
-			if (flag2)
+			IList<XYZ> nativeNormals = ((cylinderField == null && (curvedFace || projectionFace is null)) ? ReadNativeVertexNormals(mesh, vertexCount) : null);
+			bool computeNormals = curvedFace || nativeNormals != null;
+			SurfaceNormals.Transform normalTransform = null;
+			if (computeNormals)
 			{
-				transform = new SurfaceNormals.Transform(basisX.X, basisX.Y, basisX.Z, basisY.X, basisY.Y, basisY.Z, basisZ.X, basisZ.Y, basisZ.Z);
+				normalTransform = new SurfaceNormals.Transform(basisX.X, basisX.Y, basisX.Z, basisY.X, basisY.Y, basisY.Z, basisZ.X, basisZ.Y, basisZ.Z);
 				// When a part first receives normals after earlier meshes added none, zeros are
 				// back-filled so Normals always holds three floats per vertex already in Vertices.
-				while (orCreatePart.Normals.Count < count * 3)
+				while (part.Normals.Count < count * 3)
 				{
-					orCreatePart.Normals.Add(0f);
+					part.Normals.Add(0f);
 				}
 			}
 			// Once a part carries normals, every later mesh must add one per vertex (zeros if none
 			// is known) to keep the arrays aligned.
-			bool flag3 = flag2 || orCreatePart.Normals.Count > 0;
-			if (flag3 && orCreatePart.Normals.Capacity < num)
+			bool writeNormals = computeNormals || part.Normals.Count > 0;
+			if (writeNormals && part.Normals.Capacity < vertexCapacity)
 			{
-				orCreatePart.Normals.Capacity = Math.Max(num, Math.Max(4, orCreatePart.Normals.Capacity * 2));
+				part.Normals.Capacity = Math.Max(vertexCapacity, Math.Max(4, part.Normals.Capacity * 2));
 			}
-			double num4 = 0.0;
-			double num5 = 0.0;
-			double num6 = 0.0;
+			double liftX = 0.0;
+			double liftY = 0.0;
+			double liftZ = 0.0;
 			if (_surfaceLiftFt > 0.0)
 			{
 				// The lift is turned into a vector, not a point, so only the rotation and scale of
 				// the unit transform apply, never its translation.
-				XYZ val = _unitTransform.OfVector(new XYZ(0.0, 0.0, _surfaceLiftFt));
-				num4 = val.X;
-				num5 = val.Y;
-				num6 = val.Z;
+				XYZ lift = _unitTransform.OfVector(new XYZ(0.0, 0.0, _surfaceLiftFt));
+				liftX = lift.X;
+				liftY = lift.Y;
+				liftZ = lift.Z;
 			}
-			for (int i = 0; i < count2; i++)
+			for (int i = 0; i < vertexCount; i++)
 			{
 				// The cancel flag is polled every 256 vertices. Returning here can leave the part
 				// partly filled, so HarvestElement discards the whole element after a cancel.
@@ -986,73 +977,73 @@ namespace RevitLiteShare.Export
 				{
 					return;
 				}
-				XYZ val2 = vertices[i];
-				double num7 = origin.X + basisX.X * val2.X + basisY.X * val2.Y + basisZ.X * val2.Z + num4;
-				double num8 = origin.Y + basisX.Y * val2.X + basisY.Y * val2.Y + basisZ.Y * val2.Z + num5;
-				double num9 = origin.Z + basisX.Z * val2.X + basisY.Z * val2.Y + basisZ.Z * val2.Z + num6;
-				if (orCreatePart.Texture != null)
+				XYZ vertex = vertices[i];
+				double x = origin.X + basisX.X * vertex.X + basisY.X * vertex.Y + basisZ.X * vertex.Z + liftX;
+				double y = origin.Y + basisX.Y * vertex.X + basisY.Y * vertex.Y + basisZ.Y * vertex.Z + liftY;
+				double z = origin.Z + basisX.Z * vertex.X + basisY.Z * vertex.Y + basisZ.Z * vertex.Z + liftZ;
+				if (part.Texture != null)
 				{
 					// Texture coordinates use the position before the origin offset is subtracted,
 					// so textures stay fixed to the model rather than to the export origin.
-					AppendTextureCoordinate(orCreatePart, new XYZ(num7, num8, num9), textureProjection);
+					AppendTextureCoordinate(part, new XYZ(x, y, z), textureProjection);
 				}
 				// The origin offset is in feet and subtracted first; the result is converted to
 				// metres, e.g. 10 ft past the offset gives 3.048.
-				orCreatePart.Vertices.Add((float)((num7 - offsetOrZero.X) * 0.3048));
-				orCreatePart.Vertices.Add((float)((num8 - offsetOrZero.Y) * 0.3048));
-				orCreatePart.Vertices.Add((float)((num9 - offsetOrZero.Z) * 0.3048));
-				if (!flag3)
+				part.Vertices.Add((float)((x - offsetOrZero.X) * ExportOptions.FeetToMeters));
+				part.Vertices.Add((float)((y - offsetOrZero.Y) * ExportOptions.FeetToMeters));
+				part.Vertices.Add((float)((z - offsetOrZero.Z) * ExportOptions.FeetToMeters));
+				if (!writeNormals)
 				{
 					continue;
 				}
-				double num10 = 0.0;
-				double num11 = 0.0;
-				double num12 = 0.0;
+				double nx = 0.0;
+				double ny = 0.0;
+				double nz = 0.0;
 				if (cylinderField != null)
 				{
-					SurfaceNormals.Cylinder(val2.X, val2.Y, val2.Z, cylinderField.Origin.X, cylinderField.Origin.Y, cylinderField.Origin.Z, cylinderField.Axis.X, cylinderField.Axis.Y, cylinderField.Axis.Z, cylinderField.Sign, out num10, out num11, out num12);
+					SurfaceNormals.Cylinder(vertex.X, vertex.Y, vertex.Z, cylinderField.Origin.X, cylinderField.Origin.Y, cylinderField.Origin.Z, cylinderField.Axis.X, cylinderField.Axis.Y, cylinderField.Axis.Z, cylinderField.Sign, out nx, out ny, out nz);
 				}
-				else if (flag2)
+				else if (computeNormals)
 				{
-					XYZ val3 = ((list != null) ? list[i] : null);
-					if (!UsableNormal(val3) && flag)
+					XYZ normal = ((nativeNormals != null) ? nativeNormals[i] : null);
+					if (!UsableNormal(normal) && curvedFace)
 					{
-						val3 = ProjectedFaceNormal(projectionFace, val2);
+						normal = ProjectedFaceNormal(projectionFace, vertex);
 					}
-					if (UsableNormal(val3))
+					if (UsableNormal(normal))
 					{
-						num10 = val3.X;
-						num11 = val3.Y;
-						num12 = val3.Z;
+						nx = normal.X;
+						ny = normal.Y;
+						nz = normal.Z;
 					}
 				}
 				// An all-zero normal marks "no normal" and is written as is; only real normals go
 				// through the basis rotation.
-				if (num10 * num10 + num11 * num11 + num12 * num12 > 1E-20)
+				if (nx * nx + ny * ny + nz * nz > 1E-20)
 				{
-					transform.Apply(ref num10, ref num11, ref num12);
+					normalTransform.Apply(ref nx, ref ny, ref nz);
 				}
-				orCreatePart.Normals.Add((float)num10);
-				orCreatePart.Normals.Add((float)num11);
-				orCreatePart.Normals.Add((float)num12);
+				part.Normals.Add((float)nx);
+				part.Normals.Add((float)ny);
+				part.Normals.Add((float)nz);
 			}
 			// A mirroring transform (negative determinant of the basis) would turn triangles
 			// inside out, so indices 1 and 2 are swapped to keep the original winding after
 			// transformation.
-			bool flag4 = basisX.CrossProduct(basisY).DotProduct(basisZ) < 0.0;
+			bool mirrored = basisX.CrossProduct(basisY).DotProduct(basisZ) < 0.0;
 			for (int j = 0; j < numTriangles; j++)
 			{
 				MeshTriangle triangle = mesh.get_Triangle(j);
-				orCreatePart.Indices.Add(count + (int)triangle.get_Index(0));
-				if (flag4)
+				part.Indices.Add(count + (int)triangle.get_Index(0));
+				if (mirrored)
 				{
-					orCreatePart.Indices.Add(count + (int)triangle.get_Index(2));
-					orCreatePart.Indices.Add(count + (int)triangle.get_Index(1));
+					part.Indices.Add(count + (int)triangle.get_Index(2));
+					part.Indices.Add(count + (int)triangle.get_Index(1));
 				}
 				else
 				{
-					orCreatePart.Indices.Add(count + (int)triangle.get_Index(1));
-					orCreatePart.Indices.Add(count + (int)triangle.get_Index(2));
+					part.Indices.Add(count + (int)triangle.get_Index(1));
+					part.Indices.Add(count + (int)triangle.get_Index(2));
 				}
 			}
 		}
@@ -1063,10 +1054,10 @@ namespace RevitLiteShare.Export
 			{
 				return false;
 			}
-			double num = n!.X * n!.X + n.Y * n.Y + n.Z * n.Z;
-			if (num > 1E-20)
+			double lengthSquared = n!.X * n!.X + n.Y * n.Y + n.Z * n.Z;
+			if (lengthSquared > 1E-20)
 			{
-				return !double.IsInfinity(num);
+				return !double.IsInfinity(lengthSquared);
 			}
 			return false;
 		}
@@ -1086,17 +1077,17 @@ namespace RevitLiteShare.Export
 
 		private static CylinderField CircularCylinder(Face? face)
 		{
-			CylindricalFace val = face as CylindricalFace;
-			if (val == null)
+			CylindricalFace cylinder = face as CylindricalFace;
+			if (cylinder == null)
 			{
 				return null;
 			}
 			try
 			{
-				XYZ val2 = val.get_Radius(0);
-				XYZ val3 = val.get_Radius(1);
-				double length = val2.GetLength();
-				XYZ val4 = val.Axis.Normalize();
+				XYZ radiusX = cylinder.get_Radius(0);
+				XYZ radiusY = cylinder.get_Radius(1);
+				double length = radiusX.GetLength();
+				XYZ axis = cylinder.Axis.Normalize();
 				if (length < 1E-09)
 				{
 					return null;
@@ -1104,31 +1095,31 @@ namespace RevitLiteShare.Export
 				// Accepted only as a circular cylinder: both radius vectors equal in length,
 				// orthogonal and perpendicular to the axis, each within a relative 1e-7. For a 2
 				// ft radius the lengths may differ by at most 2e-7 ft.
-				if (Math.Abs(length - val3.GetLength()) > length * 1E-07)
+				if (Math.Abs(length - radiusY.GetLength()) > length * 1E-07)
 				{
 					return null;
 				}
-				if (Math.Abs(val2.DotProduct(val3)) > length * length * 1E-07)
+				if (Math.Abs(radiusX.DotProduct(radiusY)) > length * length * 1E-07)
 				{
 					return null;
 				}
-				if (Math.Abs(val2.DotProduct(val4)) > length * 1E-07)
+				if (Math.Abs(radiusX.DotProduct(axis)) > length * 1E-07)
 				{
 					return null;
 				}
-				BoundingBoxUV boundingBox = val.GetBoundingBox();
-				UV val5 = new UV((boundingBox.Min.U + boundingBox.Max.U) * 0.5, (boundingBox.Min.V + boundingBox.Max.V) * 0.5);
-				XYZ val6 = val.Evaluate(val5);
-				XYZ val7 = val.ComputeNormal(val5);
+				BoundingBoxUV boundingBox = cylinder.GetBoundingBox();
+				UV midUv = new UV((boundingBox.Min.U + boundingBox.Max.U) * 0.5, (boundingBox.Min.V + boundingBox.Max.V) * 0.5);
+				XYZ midPoint = cylinder.Evaluate(midUv);
+				XYZ midNormal = cylinder.ComputeNormal(midUv);
 				// The radial vector at the UV midpoint, compared with the face normal, gives +1
 				// when the normal points away from the axis and -1 when it points toward it.
-				XYZ val8 = val6 - val.Origin;
-				val8 -= val4 * val8.DotProduct(val4);
+				XYZ radial = midPoint - cylinder.Origin;
+				radial -= axis * radial.DotProduct(axis);
 				return new CylinderField
 				{
-					Origin = val.Origin,
-					Axis = val4,
-					Sign = ((val8.DotProduct(val7) >= 0.0) ? 1 : (-1))
+					Origin = cylinder.Origin,
+					Axis = axis,
+					Sign = ((radial.DotProduct(midNormal) >= 0.0) ? 1 : (-1))
 				};
 			}
 			catch
@@ -1146,22 +1137,22 @@ namespace RevitLiteShare.Export
 			}
 			// Faces without a material fall back to the element's material, resolved once per
 			// element; if that is invalid too, they share the part keyed -1.
-			ElementId val = (IsValidElementId(materialId) ? materialId : _fallbackMaterialId);
-			long elementIdValue = GetElementIdValue(val);
-			if (byMaterial.TryGetValue(elementIdValue, out var value))
+			ElementId id = (IsValidElementId(materialId) ? materialId : _fallbackMaterialId);
+			long elementIdValue = GetElementIdValue(id);
+			if (byMaterial.TryGetValue(elementIdValue, out var existing))
 			{
-				return value;
+				return existing;
 			}
-			ColorInfo colorInfo = ResolveColor(val);
+			ColorInfo colorInfo = ResolveColor(id);
 			ResolvedColor pendingOverride = _pendingOverride;
 			// A strong override always wins; a weak one only when the material has no colour of
 			// its own. Alpha and texture always come from the material.
-			bool flag = pendingOverride.Strength == ColorStrength.Strong || (pendingOverride.Strength == ColorStrength.Weak && !colorInfo.HasColor);
-			if (flag)
+			bool useOverride = pendingOverride.Strength == ColorStrength.Strong || (pendingOverride.Strength == ColorStrength.Weak && !colorInfo.HasColor);
+			if (useOverride)
 			{
 				_overrideUsed = true;
 			}
-			MeshPart part = ((!flag) ? new MeshPart
+			MeshPart part = ((!useOverride) ? new MeshPart
 			{
 				R = colorInfo.R,
 				G = colorInfo.G,
@@ -1203,8 +1194,8 @@ namespace RevitLiteShare.Export
 		{
 			try
 			{
-				TopographySurface val = e as TopographySurface;
-				return val != null && val.IsSiteSubRegion;
+				TopographySurface surface = e as TopographySurface;
+				return surface != null && surface.IsSiteSubRegion;
 			}
 			catch
 			{
@@ -1216,18 +1207,18 @@ namespace RevitLiteShare.Export
 		{
 			try
 			{
-				SiteSubRegion val = subRegion?.AsSiteSubRegion();
-				if (val == null || !val.IsValidObject)
+				SiteSubRegion siteSubRegion = subRegion?.AsSiteSubRegion();
+				if (siteSubRegion == null || !siteSubRegion.IsValidObject)
 				{
 					return null;
 				}
-				TopographySurface val2 = _doc.GetElement(val.HostId) as TopographySurface;
-				if (val2 == null)
+				TopographySurface host = _doc.GetElement(siteSubRegion.HostId) as TopographySurface;
+				if (host == null)
 				{
 					return null;
 				}
-				List<List<XYZ>> list = TessellateBoundary(val.GetBoundary());
-				if (list.Count == 0)
+				List<List<XYZ>> boundary = TessellateBoundary(siteSubRegion.GetBoundary());
+				if (boundary.Count == 0)
 				{
 					return null;
 				}
@@ -1237,8 +1228,8 @@ namespace RevitLiteShare.Export
 					IncludeNonVisibleObjects = true,
 					DetailLevel = geoOpts.DetailLevel
 				};
-				GeometryElement val3 = ((Element)val2).get_Geometry(options) ?? ((Element)val2).get_Geometry(geoOpts);
-				if ((object)val3 == null)
+				GeometryElement hostGeometry = host.get_Geometry(options) ?? host.get_Geometry(geoOpts);
+				if (hostGeometry is null)
 				{
 					return null;
 				}
@@ -1249,29 +1240,28 @@ namespace RevitLiteShare.Export
 				// material is not replaced by a later lazy lookup.
 				_fallbackMaterialResolved = true;
 				_fallbackMaterialId = ResolveElementMaterial(subRegion);
-				ElementId fallbackMaterialId = _fallbackMaterialId;
-				MeshPart meshPart = CreateMaterialPart(fallbackMaterialId);
-				List<XYZ[]> list2 = new List<XYZ[]>();
-				CollectTerrainTriangles(val3, list2, _opts.TessellationLod);
-				foreach (XYZ[] item in list2)
+				MeshPart meshPart = CreateMaterialPart(_fallbackMaterialId);
+				List<XYZ[]> triangles = new List<XYZ[]>();
+				CollectTerrainTriangles(hostGeometry, triangles, _opts.TessellationLod);
+				foreach (XYZ[] tri in triangles)
 				{
 					// A host triangle belongs to the region when its centroid lies inside the
 					// boundary loops, so triangles straddling the edge are kept or dropped whole.
-					XYZ val4 = new XYZ((item[0].X + item[1].X + item[2].X) / 3.0, (item[0].Y + item[1].Y + item[2].Y) / 3.0, (item[0].Z + item[1].Z + item[2].Z) / 3.0);
-					if (PointInRegion(val4, list))
+					XYZ centroid = new XYZ((tri[0].X + tri[1].X + tri[2].X) / 3.0, (tri[0].Y + tri[1].Y + tri[2].Y) / 3.0, (tri[0].Z + tri[1].Z + tri[2].Z) / 3.0);
+					if (PointInRegion(centroid, boundary))
 					{
-						AppendTerrainTriangle(meshPart, item);
+						AppendTerrainTriangle(meshPart, tri);
 					}
 				}
 				// If the region is smaller than the host triangles no centroid falls inside; any
 				// triangle overlapping the boundary is taken instead.
 				if (meshPart.Indices.Count == 0)
 				{
-					foreach (XYZ[] item2 in list2)
+					foreach (XYZ[] tri in triangles)
 					{
-						if (TriangleTouchesRegion(item2, list))
+						if (TriangleTouchesRegion(tri, boundary))
 						{
-							AppendTerrainTriangle(meshPart, item2);
+							AppendTerrainTriangle(meshPart, tri);
 						}
 					}
 				}
@@ -1295,7 +1285,7 @@ namespace RevitLiteShare.Export
 				{
 					Guid = IfcGuid.FromElement(subRegion),
 					Name = SafeName(subRegion),
-					Category = ((Element)subRegion).Category?.Name,
+					Category = subRegion.Category?.Name,
 					LevelName = levelInfo.Name,
 					LevelElevationM = levelInfo.ElevationM
 				};
@@ -1316,12 +1306,12 @@ namespace RevitLiteShare.Export
 		{
 			ColorInfo colorInfo = ResolveColor(materialId);
 			ResolvedColor pendingOverride = _pendingOverride;
-			bool flag = pendingOverride.Strength == ColorStrength.Strong || (pendingOverride.Strength == ColorStrength.Weak && !colorInfo.HasColor);
-			if (flag)
+			bool useOverride = pendingOverride.Strength == ColorStrength.Strong || (pendingOverride.Strength == ColorStrength.Weak && !colorInfo.HasColor);
+			if (useOverride)
 			{
 				_overrideUsed = true;
 			}
-			MeshPart meshPart = ((!flag) ? new MeshPart
+			MeshPart meshPart = ((!useOverride) ? new MeshPart
 			{
 				R = colorInfo.R,
 				G = colorInfo.G,
@@ -1350,39 +1340,39 @@ namespace RevitLiteShare.Export
 
 		private void CollectTerrainTriangles(GeometryElement geo, List<XYZ[]> output, double lod)
 		{
-			foreach (GeometryObject current in geo)
+			foreach (GeometryObject geometryObject in geo)
 			{
-				if (current is Mesh mesh)
+				if (geometryObject is Mesh mesh)
 				{
 					AppendMeshTriangles(mesh, output);
 					continue;
 				}
-				if (current is Solid val)
+				if (geometryObject is Solid solid)
 				{
-					foreach (Face current2 in val.Faces)
+					foreach (Face face in solid.Faces)
 					{
-						Mesh val2;
+						Mesh faceMesh;
 						try
 						{
 							// Unlike AppendSolid, a face that fails to triangulate here is
 							// skipped.
-							val2 = current2.Triangulate(lod);
+							faceMesh = face.Triangulate(lod);
 						}
 						catch
 						{
 							continue;
 						}
-						if ((object)val2 != null)
+						if (faceMesh is not null)
 						{
-							AppendMeshTriangles(val2, output);
+							AppendMeshTriangles(faceMesh, output);
 						}
 					}
 					continue;
 				}
-				if (current is GeometryInstance val3)
+				if (geometryObject is GeometryInstance instance)
 				{
-					GeometryElement instanceGeometry = val3.GetInstanceGeometry();
-					if ((object)instanceGeometry != null)
+					GeometryElement instanceGeometry = instance.GetInstanceGeometry();
+					if (instanceGeometry is not null)
 					{
 						CollectTerrainTriangles(instanceGeometry, output, lod);
 					}
@@ -1394,24 +1384,24 @@ namespace RevitLiteShare.Export
 		{
 			for (int i = 0; i < mesh.NumTriangles; i++)
 			{
-				MeshTriangle val;
+				MeshTriangle triangle;
 				try
 				{
-					val = mesh.get_Triangle(i);
+					triangle = mesh.get_Triangle(i);
 				}
 				catch
 				{
 					continue;
 				}
-				XYZ val2 = val.get_Vertex(0);
-				XYZ val3 = val.get_Vertex(1);
-				XYZ val4 = val.get_Vertex(2);
+				XYZ a = triangle.get_Vertex(0);
+				XYZ b = triangle.get_Vertex(1);
+				XYZ c = triangle.get_Vertex(2);
 				// The Z of the cross product is twice the triangle's signed XY area; near-vertical
 				// or degenerate triangles are dropped because the XY containment tests cannot
 				// place them.
-				if (!(Math.Abs((val3 - val2).CrossProduct(val4 - val2).Z) < 1E-10))
+				if (!(Math.Abs((b - a).CrossProduct(c - a).Z) < 1E-10))
 				{
-					output.Add(new XYZ[3] { val2, val3, val4 });
+					output.Add(new XYZ[3] { a, b, c });
 				}
 			}
 		}
@@ -1422,21 +1412,21 @@ namespace RevitLiteShare.Export
 			XYZ offsetOrZero = _opts.OriginOffset ?? XYZ.Zero;
 			for (int i = 0; i < 3; i++)
 			{
-				XYZ val = tri[i];
+				XYZ point = tri[i];
 				// The lift is added in model space before the unit transform. Each triangle gets
 				// three new vertices, with no sharing and no normals.
 				if (_surfaceLiftFt > 0.0)
 				{
-					val = new XYZ(val.X, val.Y, val.Z + _surfaceLiftFt);
+					point = new XYZ(point.X, point.Y, point.Z + _surfaceLiftFt);
 				}
-				XYZ val2 = _unitTransform.OfPoint(val);
+				XYZ exported = _unitTransform.OfPoint(point);
 				if (part.Texture != null)
 				{
-					AppendTextureCoordinate(part, val2, TextureProjection.XY);
+					AppendTextureCoordinate(part, exported, TextureProjection.XY);
 				}
-				part.Vertices.Add((float)((val2.X - offsetOrZero.X) * 0.3048));
-				part.Vertices.Add((float)((val2.Y - offsetOrZero.Y) * 0.3048));
-				part.Vertices.Add((float)((val2.Z - offsetOrZero.Z) * 0.3048));
+				part.Vertices.Add((float)((exported.X - offsetOrZero.X) * ExportOptions.FeetToMeters));
+				part.Vertices.Add((float)((exported.Y - offsetOrZero.Y) * ExportOptions.FeetToMeters));
+				part.Vertices.Add((float)((exported.Z - offsetOrZero.Z) * ExportOptions.FeetToMeters));
 			}
 			part.Indices.Add(count);
 			part.Indices.Add(count + 1);
@@ -1445,49 +1435,49 @@ namespace RevitLiteShare.Export
 
 		private static List<List<XYZ>> TessellateBoundary(IList<CurveLoop> curveLoops)
 		{
-			List<List<XYZ>> list = new List<List<XYZ>>();
+			List<List<XYZ>> loops = new List<List<XYZ>>();
 			if (curveLoops == null)
 			{
-				return list;
+				return loops;
 			}
 			foreach (CurveLoop curveLoop in curveLoops)
 			{
-				List<XYZ> list2 = new List<XYZ>();
-				foreach (Curve item in curveLoop)
+				List<XYZ> points = new List<XYZ>();
+				foreach (Curve curve in curveLoop)
 				{
-					IList<XYZ> list3;
+					IList<XYZ> tessellated;
 					try
 					{
-						list3 = item.Tessellate();
+						tessellated = curve.Tessellate();
 					}
 					catch
 					{
 						continue;
 					}
-					foreach (XYZ item2 in list3)
+					foreach (XYZ point in tessellated)
 					{
 						// Consecutive points equal in XY are merged, and a closing duplicate is
 						// removed below. Loops with fewer than three points are dropped.
-						if (list2.Count == 0 || !SameXY(list2[list2.Count - 1], item2))
+						if (points.Count == 0 || !SameXY(points[points.Count - 1], point))
 						{
-							list2.Add(item2);
+							points.Add(point);
 						}
 					}
 				}
-				if (list2.Count <= 2)
+				if (points.Count <= 2)
 				{
 					continue;
 				}
-				if (SameXY(list2[0], list2[list2.Count - 1]))
+				if (SameXY(points[0], points[points.Count - 1]))
 				{
-					list2.RemoveAt(list2.Count - 1);
+					points.RemoveAt(points.Count - 1);
 				}
-				if (list2.Count > 2)
+				if (points.Count > 2)
 				{
-					list.Add(list2);
+					loops.Add(points);
 				}
 			}
-			return list;
+			return loops;
 		}
 
 		private static bool SameXY(XYZ a, XYZ b)
@@ -1498,35 +1488,35 @@ namespace RevitLiteShare.Export
 
 		private static bool PointInRegion(XYZ p, List<List<XYZ>> loops)
 		{
-			bool flag = false;
+			bool inside = false;
 			// Even-odd across all loops: a point inside an outer loop and also inside a hole
 			// toggles twice and counts as outside.
 			foreach (List<XYZ> loop in loops)
 			{
 				if (PointInPolygon(p, loop))
 				{
-					flag = !flag;
+					inside = !inside;
 				}
 			}
-			return flag;
+			return inside;
 		}
 
 		private static bool PointInPolygon(XYZ p, List<XYZ> polygon)
 		{
 			bool result = false;
 			int i = 0;
-			int index = polygon.Count - 1;
+			int j = polygon.Count - 1;
 			for (; i < polygon.Count; i++)
 			{
-				XYZ val = polygon[i];
-				XYZ val2 = polygon[index];
+				XYZ a = polygon[i];
+				XYZ b = polygon[j];
 				// The half-open test on Y means the division only runs when the two Y values
 				// differ, so a horizontal edge never divides by zero.
-				if (val.Y > p.Y != val2.Y > p.Y && p.X < (val2.X - val.X) * (p.Y - val.Y) / (val2.Y - val.Y) + val.X)
+				if (a.Y > p.Y != b.Y > p.Y && p.X < (b.X - a.X) * (p.Y - a.Y) / (b.Y - a.Y) + a.X)
 				{
 					result = !result;
 				}
-				index = i;
+				j = i;
 			}
 			return result;
 		}
@@ -1539,9 +1529,9 @@ namespace RevitLiteShare.Export
 			}
 			foreach (List<XYZ> loop in loops)
 			{
-				foreach (XYZ item in loop)
+				foreach (XYZ point in loop)
 				{
-					if (PointInTriangleXY(item, tri[0], tri[1], tri[2]))
+					if (PointInTriangleXY(point, tri[0], tri[1], tri[2]))
 					{
 						return true;
 					}
@@ -1552,13 +1542,13 @@ namespace RevitLiteShare.Export
 
 		private static bool PointInTriangleXY(XYZ p, XYZ a, XYZ b, XYZ c)
 		{
-			double num = SignXY(p, a, b);
-			double num2 = SignXY(p, b, c);
-			double num3 = SignXY(p, c, a);
+			double d1 = SignXY(p, a, b);
+			double d2 = SignXY(p, b, c);
+			double d3 = SignXY(p, c, a);
 			// A point on an edge counts as inside, and either triangle orientation works.
-			bool flag = num < 0.0 || num2 < 0.0 || num3 < 0.0;
-			bool flag2 = num > 0.0 || num2 > 0.0 || num3 > 0.0;
-			return !(flag && flag2);
+			bool hasNegative = d1 < 0.0 || d2 < 0.0 || d3 < 0.0;
+			bool hasPositive = d1 > 0.0 || d2 > 0.0 || d3 > 0.0;
+			return !(hasNegative && hasPositive);
 		}
 
 		private static double SignXY(XYZ p1, XYZ p2, XYZ p3)
@@ -1572,20 +1562,20 @@ namespace RevitLiteShare.Export
 			{
 				return ElementId.InvalidElementId;
 			}
-			ElementId val;
+			ElementId found;
 			try
 			{
 				// Sources in order: the subdivision parameter for hosted toposolids, the material
 				// parameter, any parameter that references a Material, the element's materials,
 				// the type's materials, then the first compound layer with a material. A failing
 				// step just moves on.
-				Toposolid val2 = e as Toposolid;
-				if (val2 != null && IsValidElementId(val2.HostTopoId))
+				Toposolid toposolid = e as Toposolid;
+				if (toposolid != null && IsValidElementId(toposolid.HostTopoId))
 				{
-					ElementId val3 = e.get_Parameter((BuiltInParameter)(-1155267))?.AsElementId();
-					if (IsValidElementId(val3))
+					ElementId subdivisionMaterialId = e.get_Parameter((BuiltInParameter)(-1155267))?.AsElementId();
+					if (IsValidElementId(subdivisionMaterialId))
 					{
-						return val3;
+						return subdivisionMaterialId;
 					}
 				}
 			}
@@ -1594,10 +1584,10 @@ namespace RevitLiteShare.Export
 			}
 			try
 			{
-				ElementId val4 = e.get_Parameter((BuiltInParameter)(-1002107))?.AsElementId();
-				if (IsValidElementId(val4))
+				ElementId materialParamId = e.get_Parameter((BuiltInParameter)(-1002107))?.AsElementId();
+				if (IsValidElementId(materialParamId))
 				{
-					return val4;
+					return materialParamId;
 				}
 			}
 			catch
@@ -1605,14 +1595,14 @@ namespace RevitLiteShare.Export
 			}
 			try
 			{
-				foreach (Parameter item in e.Parameters)
+				foreach (Parameter parameter in e.Parameters)
 				{
-					if (item != null && item.StorageType == StorageType.ElementId && item.HasValue)
+					if (parameter != null && parameter.StorageType == StorageType.ElementId && parameter.HasValue)
 					{
-						ElementId val5 = item.AsElementId();
-						if (IsValidElementId(val5) && _doc.GetElement(val5) is Material)
+						ElementId referencedId = parameter.AsElementId();
+						if (IsValidElementId(referencedId) && _doc.GetElement(referencedId) is Material)
 						{
-							return val5;
+							return referencedId;
 						}
 					}
 				}
@@ -1623,10 +1613,10 @@ namespace RevitLiteShare.Export
 			try
 			{
 				ICollection<ElementId> materialIds = e.GetMaterialIds(false);
-				val = ((materialIds == null) ? null : Enumerable.FirstOrDefault(materialIds, IsValidElementId));
-				if (IsValidElementId(val))
+				found = materialIds?.FirstOrDefault(IsValidElementId);
+				if (IsValidElementId(found))
 				{
-					return val;
+					return found;
 				}
 			}
 			catch
@@ -1634,27 +1624,18 @@ namespace RevitLiteShare.Export
 			}
 			try
 			{
-				Element val6 = _doc.GetElement(e.GetTypeId());
-				ICollection<ElementId> typeMaterialIds = val6?.GetMaterialIds(false);
-				val = ((typeMaterialIds == null) ? null : Enumerable.FirstOrDefault(typeMaterialIds, IsValidElementId));
-				if (IsValidElementId(val))
+				Element type = _doc.GetElement(e.GetTypeId());
+				ICollection<ElementId> typeMaterialIds = type?.GetMaterialIds(false);
+				found = typeMaterialIds?.FirstOrDefault(IsValidElementId);
+				if (IsValidElementId(found))
 				{
-					return val;
+					return found;
 				}
-				IList<CompoundStructureLayer> obj = (val6 as HostObjAttributes)?.GetCompoundStructure()?.GetLayers();
-				CompoundStructureLayer val7;
-				if (obj == null)
+				IList<CompoundStructureLayer> layers = (type as HostObjAttributes)?.GetCompoundStructure()?.GetLayers();
+				CompoundStructureLayer layer = layers?.FirstOrDefault((CompoundStructureLayer x) => IsValidElementId(x.MaterialId));
+				if (layer != null && IsValidElementId(layer.MaterialId))
 				{
-					val7 = null;
-				}
-				else
-				{
-					val7 = Enumerable.FirstOrDefault(obj, (CompoundStructureLayer x) => IsValidElementId(x.MaterialId));
-				}
-				CompoundStructureLayer val8 = val7;
-				if (val8 != null && IsValidElementId(val8.MaterialId))
-				{
-					return val8.MaterialId;
+					return layer.MaterialId;
 				}
 			}
 			catch
@@ -1668,8 +1649,8 @@ namespace RevitLiteShare.Export
 			try
 			{
 				BoundingBoxUV boundingBox = face.GetBoundingBox();
-				UV val = new UV((boundingBox.Min.U + boundingBox.Max.U) * 0.5, (boundingBox.Min.V + boundingBox.Max.V) * 0.5);
-				return ProjectionFor(face.ComputeNormal(val), localTransform);
+				UV midUv = new UV((boundingBox.Min.U + boundingBox.Max.U) * 0.5, (boundingBox.Min.V + boundingBox.Max.V) * 0.5);
+				return ProjectionFor(face.ComputeNormal(midUv), localTransform);
 			}
 			catch
 			{
@@ -1681,22 +1662,22 @@ namespace RevitLiteShare.Export
 		{
 			try
 			{
-				XYZ val = normal;
+				XYZ direction = normal;
 				if (localTransform != null && !localTransform.IsIdentity)
 				{
-					val = localTransform.OfVector(val);
+					direction = localTransform.OfVector(direction);
 				}
-				val = _unitTransform.OfVector(val);
-				double num = Math.Abs(val.X);
-				double num2 = Math.Abs(val.Y);
-				double num3 = Math.Abs(val.Z);
+				direction = _unitTransform.OfVector(direction);
+				double ax = Math.Abs(direction.X);
+				double ay = Math.Abs(direction.Y);
+				double az = Math.Abs(direction.Z);
 				// The dominant axis of the normal picks the plane, with ties going to XY, then XZ.
 				// For example (0.6, 0.8, 0) gives XZ.
-				if (num3 >= num && num3 >= num2)
+				if (az >= ax && az >= ay)
 				{
 					return TextureProjection.XY;
 				}
-				if (num2 >= num)
+				if (ay >= ax)
 				{
 					return TextureProjection.XZ;
 				}
@@ -1711,42 +1692,42 @@ namespace RevitLiteShare.Export
 		private static void AppendTextureCoordinate(MeshPart part, XYZ p, TextureProjection projection)
 		{
 			MaterialTexture texture = part.Texture;
-			double num = p.X * 0.3048;
-			double num2 = p.Y * 0.3048;
-			double num3 = p.Z * 0.3048;
-			double num4;
-			double num5;
+			double x = p.X * ExportOptions.FeetToMeters;
+			double y = p.Y * ExportOptions.FeetToMeters;
+			double z = p.Z * ExportOptions.FeetToMeters;
+			double u;
+			double v;
 			switch (projection)
 			{
 			case TextureProjection.XZ:
-				num4 = num;
-				num5 = num3;
+				u = x;
+				v = z;
 				break;
 			case TextureProjection.YZ:
-				num4 = num2;
-				num5 = num3;
+				u = y;
+				v = z;
 				break;
 			default:
-				num4 = num;
-				num5 = num2;
+				u = x;
+				v = y;
 				break;
 			}
 			// Coordinates in metres are divided by the texture scale, floored at 1 mm, then offset
 			// and rotated. For example 10 ft = 3.048 m at a 2 m scale gives 1.524 plus the offset.
-			num4 = num4 / Math.Max(0.001, texture.ScaleXM) + texture.OffsetX;
-			num5 = num5 / Math.Max(0.001, texture.ScaleYM) + texture.OffsetY;
+			u = u / Math.Max(0.001, texture.ScaleXM) + texture.OffsetX;
+			v = v / Math.Max(0.001, texture.ScaleYM) + texture.OffsetY;
 			if (Math.Abs(texture.AngleRadians) > 1E-08)
 			{
-				double num6 = Math.Cos(texture.AngleRadians);
-				double num7 = Math.Sin(texture.AngleRadians);
-				double num8 = num4 * num6 - num5 * num7;
-				double num9 = num4 * num7 + num5 * num6;
-				num4 = num8;
-				num5 = num9;
+				double cos = Math.Cos(texture.AngleRadians);
+				double sin = Math.Sin(texture.AngleRadians);
+				double rotatedU = u * cos - v * sin;
+				double rotatedV = u * sin + v * cos;
+				u = rotatedU;
+				v = rotatedV;
 			}
-			part.TexCoords.Add((float)num4);
+			part.TexCoords.Add((float)u);
 			// V is negated.
-			part.TexCoords.Add((float)(0.0 - num5));
+			part.TexCoords.Add((float)(0.0 - v));
 		}
 
 		private static ColorInfo DefaultColor()
@@ -1773,10 +1754,10 @@ namespace RevitLiteShare.Export
 				return value;
 			}
 			ColorInfo result = DefaultColor();
-			if (_doc.GetElement(materialId) is Material val)
+			if (_doc.GetElement(materialId) is Material material)
 			{
 				result.HasSourceMaterial = true;
-				Color color = val.Color;
+				Color color = material.Color;
 				if (color != null && color.IsValid)
 				{
 					result.R = ColorResolver.SrgbToLinear(color.Red / 255f);
@@ -1786,9 +1767,9 @@ namespace RevitLiteShare.Export
 				}
 				// Transparency 0–100 maps to alpha 1–0, floored at 0.08: 50 gives 0.5 and 100
 				// gives 0.08. Appearance opacity can only lower it further.
-				result.A = Math.Max(0.08f, Math.Min(1f, 1f - (float)val.Transparency / 100f));
-				result.Name = ((Element)val).Name;
-				MaterialAppearanceInfo materialAppearanceInfo = MaterialAppearanceReader.Read(_doc, val);
+				result.A = Math.Max(0.08f, Math.Min(1f, 1f - material.Transparency / 100f));
+				result.Name = material.Name;
+				MaterialAppearanceInfo materialAppearanceInfo = MaterialAppearanceReader.Read(_doc, material);
 				if (materialAppearanceInfo != null)
 				{
 					if (materialAppearanceInfo.HasColor)
@@ -1812,20 +1793,20 @@ namespace RevitLiteShare.Export
 
 		private LevelInfo ResolveLevel(Element e)
 		{
-			ElementId val = e.LevelId;
-			if (val == null || val == ElementId.InvalidElementId)
+			ElementId levelId = e.LevelId;
+			if (levelId == null || levelId == ElementId.InvalidElementId)
 			{
 				// When LevelId is unset, level-like parameters are tried in order.
-				val = GetParamElementId(e, (BuiltInParameter)(-1001352)) ?? GetParamElementId(e, (BuiltInParameter)(-1002062)) ?? GetParamElementId(e, (BuiltInParameter)(-1001383)) ?? ElementId.InvalidElementId;
+				levelId = GetParamElementId(e, (BuiltInParameter)(-1001352)) ?? GetParamElementId(e, (BuiltInParameter)(-1002062)) ?? GetParamElementId(e, (BuiltInParameter)(-1001383)) ?? ElementId.InvalidElementId;
 			}
-			if (val == ElementId.InvalidElementId)
+			if (levelId == ElementId.InvalidElementId)
 			{
 				return new LevelInfo
 				{
 					Name = null
 				};
 			}
-			if (_levelCache.TryGetValue(val, out var value))
+			if (_levelCache.TryGetValue(levelId, out var value))
 			{
 				return value;
 			}
@@ -1833,14 +1814,14 @@ namespace RevitLiteShare.Export
 			{
 				Name = null
 			};
-			if (_doc.GetElement(val) is Level val2)
+			if (_doc.GetElement(levelId) is Level level)
 			{
-				result.Name = ((Element)val2).Name;
-				result.ElevationFt = val2.Elevation;
-				result.ElevationM = val2.Elevation * 0.3048;
+				result.Name = level.Name;
+				result.ElevationFt = level.Elevation;
+				result.ElevationM = level.Elevation * ExportOptions.FeetToMeters;
 			}
 			// Ids that are not levels are cached too, with a null name.
-			_levelCache[val] = result;
+			_levelCache[levelId] = result;
 			return result;
 		}
 
@@ -1848,13 +1829,13 @@ namespace RevitLiteShare.Export
 		{
 			try
 			{
-				Parameter val = e.get_Parameter(bip);
-				if (val != null && val.StorageType == StorageType.ElementId)
+				Parameter parameter = e.get_Parameter(bip);
+				if (parameter != null && parameter.StorageType == StorageType.ElementId)
 				{
-					ElementId val2 = val.AsElementId();
-					if (val2 != ElementId.InvalidElementId)
+					ElementId id = parameter.AsElementId();
+					if (id != ElementId.InvalidElementId)
 					{
-						return val2;
+						return id;
 					}
 				}
 			}
