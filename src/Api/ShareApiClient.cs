@@ -301,11 +301,11 @@ namespace RevitLiteShare.Api
                     string err = await res.Content.ReadAsStringAsync();
                     throw ToApiException(err, res.StatusCode);
                 }
-                System.Collections.Generic.IEnumerable<string> hv;
+                System.Collections.Generic.IEnumerable<string> captchaIds;
                 // The id travels in a response header, not the body. It is null when the header is
                 // absent.
-                string id = res.Headers.TryGetValues("X-Captcha-Id", out hv)
-                    ? System.Linq.Enumerable.FirstOrDefault(hv) : null;
+                string id = res.Headers.TryGetValues("X-Captcha-Id", out captchaIds)
+                    ? System.Linq.Enumerable.FirstOrDefault(captchaIds) : null;
                 byte[] bytes = await res.Content.ReadAsByteArrayAsync();
                 return (bytes, id);
             }

@@ -74,11 +74,11 @@ namespace RevitLiteShare.Export
             // Open views are recorded before any switching, so views opened by the export can be
             // closed afterwards.
             var openViews = new HashSet<ElementId>(ui.GetOpenUIViews().Select(v => v.ViewId));
-            var uiViews = new Dictionary<ElementId, IList<XYZ>>();
+            var savedZoomCorners = new Dictionary<ElementId, IList<XYZ>>();
             foreach (UIView open in ui.GetOpenUIViews())
             {
                 // Views whose zoom cannot be read are not re-zoomed later.
-                try { uiViews[open.ViewId] = open.GetZoomCorners(); }
+                try { savedZoomCorners[open.ViewId] = open.GetZoomCorners(); }
                 catch { }
             }
             var result = new Result { Requested = ids.Count };
@@ -88,7 +88,7 @@ namespace RevitLiteShare.Export
             Timing? previewTiming = null;
             // Finishes the single pending preview, if any. It polls on the calling thread every 25
             // ms so cancellation can be checked while the task works.
-            void Pulse(bool allowCancellation)
+            void FinishPendingPreview(bool allowCancellation)
             {
                 if (previewTask is null) return;
                 while (!previewTask.IsCompleted)
@@ -124,7 +124,7 @@ namespace RevitLiteShare.Export
                 }
                 finally
                 {
-                    // Clearing these fields makes a later Pulse call return at once.
+                    // Clearing these fields makes a later FinishPendingPreview call return at once.
                     previewTask = null;
                     previewDrawing = null;
                     previewTiming = null;
@@ -156,7 +156,7 @@ namespace RevitLiteShare.Export
 
                         stage = "打开视图与读取绘图区";
                         double sheetWidth = 0, sheetHeight = 0;
-                        XYZ paperOrigin = XYZ.Zero, paperDx = XYZ.Zero, paperDy = XYZ.Zero;
+                        XYZ paperOrigin, paperDx, paperDy;
                         bool hasPaper = TryPaperFrame(view, out paperOrigin, out paperDx, out paperDy);
                         if (hasPaper) { sheetWidth = paperDx.GetLength(); sheetHeight = paperDy.GetLength(); }
                         bool hasWindow = false;
@@ -260,7 +260,7 @@ namespace RevitLiteShare.Export
                         // The image must match the frame's aspect ratio within 1%. A 4:3 frame
                         // exported as 4096×3072 passes, but 4096×3000 is about 2.4% off and loses
                         // mapping.
-                        bool preciseWindow = (hasWindow || hasPaper) &&
+                        bool aspectMatches = (hasWindow || hasPaper) &&
                             Math.Abs(width / (double)height / (sheetWidth / sheetHeight) - 1) <= .01;
 
                         var drawing = new Drawing
@@ -275,11 +275,11 @@ namespace RevitLiteShare.Export
                         // Waits for the previous drawing's preview before starting the next one,
                         // so at most one background encode runs. The preview fields are filled
                         // before they are reused.
-                        Pulse(true);
+                        FinishPendingPreview(true);
                         previewDrawing = drawing;
                         previewTiming = timing;
                         // The lambda captures the local path and size, not the shared preview
-                        // fields that Pulse clears.
+                        // fields that FinishPendingPreview clears.
                         previewTask = Task.Run(() => DrawingPreview.Create(path, width, height));
 
                         stage = "计算二三维联动坐标";
@@ -293,7 +293,7 @@ namespace RevitLiteShare.Export
                                 // 仅在 Revit 无法提供可信几何坐标时显示说明文字。
                                 drawing.Notice = "Revit 未提供可靠的窗口坐标，已用原生视图导出保留图纸及可见 CAD；此图仅供查阅，暂不支持三维定位。";
                             }
-                            else if (!preciseWindow)
+                            else if (!aspectMatches)
                                 drawing.Notice = "图像与绘图区比例不一致，已保留图像，但关闭此图的三维定位。";
                             else if (IsPlan(view) && HasSingleCrop(view))
                             {
@@ -330,7 +330,7 @@ namespace RevitLiteShare.Export
                         if (drawing.Regions.Count == 0 && drawing.Notice is null)
                             drawing.Notice = "此视图仅供查阅；三维联动请使用楼层平面或含平面视口的图纸。";
                         if (drawing.Notice is not null) result.Warnings.Add("· " + name + "：" + drawing.Notice);
-                        // The drawing is added before its preview has finished. Pulse removes it
+                        // The drawing is added before its preview has finished. FinishPendingPreview removes it
                         // again if encoding fails.
                         result.Drawings.Add(drawing);
                         timing.MappingMs = stageTimer.Elapsed.TotalMilliseconds;
@@ -349,13 +349,13 @@ namespace RevitLiteShare.Export
                 }
                 progress?.Invoke("正在完成图纸预览（" + result.Drawings.Count + "/" + ids.Count + "）", 1);
                 // Waits for the last preview before the result is returned.
-                Pulse(true);
+                FinishPendingPreview(true);
                 return result;
             }
             finally
             {
                 // 后台编码必须完全退出，避免泄漏的生产者线程继续写入主线程已清理的共享状态。
-                Pulse(false);
+                FinishPendingPreview(false);
                 try
                 {
                     if (changedViews)
@@ -368,7 +368,7 @@ namespace RevitLiteShare.Export
                             {
                             // Only a saved rectangle with two separate corners is used. A
                             // zero-size rectangle would be invalid to zoom to.
-                            if (uiViews.TryGetValue(open.ViewId, out IList<XYZ>? c) && c.Count == 2 &&
+                            if (savedZoomCorners.TryGetValue(open.ViewId, out IList<XYZ>? c) && c.Count == 2 &&
                                 c[0].DistanceTo(c[1]) > 1e-9)
                                 open.ZoomAndCenterRectangle(c[0], c[1]);
                             else if (!openViews.Contains(open.ViewId)) open.Close();

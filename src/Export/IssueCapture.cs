@@ -60,7 +60,7 @@ namespace RevitLiteShare.Export
                 catch { /* 部分视图没有可读取的剖面框，仍要保存视点 */ }
             }
 
-            XYZ selectionFocus = null;
+            XYZ sectionBoxCenter = null;
             double boxSizeFeet = 0;
             if (box is not null)
             {
@@ -83,7 +83,7 @@ namespace RevitLiteShare.Export
                 }
                 cap.BoxMin = new[] { minP.X, minP.Y, minP.Z };
                 cap.BoxMax = new[] { maxP.X, maxP.Y, maxP.Z };
-                selectionFocus = new XYZ((minP.X + maxP.X) / 2, (minP.Y + maxP.Y) / 2, (minP.Z + maxP.Z) / 2);
+                sectionBoxCenter = new XYZ((minP.X + maxP.X) / 2, (minP.Y + maxP.Y) / 2, (minP.Z + maxP.Z) / 2);
                 // Size is the longest world-axis edge in feet; for example, 30 × 20 × 10 gives 30.
                 boxSizeFeet = Math.Max(maxP.X - minP.X, Math.Max(maxP.Y - minP.Y, maxP.Z - minP.Z));
             }
@@ -118,7 +118,7 @@ namespace RevitLiteShare.Export
                 // corners.
                 if (cap.Target is null)
                 {
-                    var focus = selectionFocus ?? FocusOfSelection(doc, uidoc);
+                    var focus = sectionBoxCenter ?? FocusOfSelection(doc, uidoc);
                     var distance = DefaultFocusFeet;
                     if (focus is not null)
                     {
@@ -126,8 +126,8 @@ namespace RevitLiteShare.Export
                         // above 1 foot, so a focus behind or at the eye never becomes the target.
                         // Otherwise an active box sets the distance to its size, but never below
                         // 100 feet; without a box the distance stays at 100 feet.
-                        var deliberate = focus.Subtract(eye).DotProduct(forward);
-                        if (deliberate > 1.0) distance = deliberate;
+                        var focusDepth = focus.Subtract(eye).DotProduct(forward);
+                        if (focusDepth > 1.0) distance = focusDepth;
                         else if (boxSizeFeet > 0) distance = Math.Max(boxSizeFeet, DefaultFocusFeet);
                     }
                     var focusPoint = eye.Add(forward.Multiply(distance));
@@ -222,7 +222,7 @@ namespace RevitLiteShare.Export
         {
             var parts = new List<string> { cap.IsPerspective ? "已记录当前透视视角" : "已记录当前正交视角" };
             // Feet are converted to metres; for example, 30 feet shows as "9.1 米".
-            if (hasBox) parts.Add($"剖面框（约 {boxSizeFeet * 0.3048:0.#} 米）");
+            if (hasBox) parts.Add($"剖面框（约 {boxSizeFeet * ExportOptions.FeetToMeters:0.#} 米）");
             if (cap.ElementGuids.Count > 0) parts.Add($"{cap.ElementGuids.Count} 个选中构件");
             return string.Join(" · ", parts);
         }

@@ -201,11 +201,11 @@ namespace RevitLiteShare.Export
             double? angle)
         {
             // 这里只缓存解码和编码后的字节，不缓存任何 WPF/WIC 对象；静态缓存不引用 COM 资源。
-            var localWidth = Math.Max(0.001, Math.Abs((scaleX ?? 1.0) * 0.3048));
-            var localHeight = Math.Max(0.001, Math.Abs((scaleY ?? (scaleX ?? 1.0)) * 0.3048));
+            var repeatWidthM = Math.Max(0.001, Math.Abs((scaleX ?? 1.0) * ExportOptions.FeetToMeters));
+            var repeatHeightM = Math.Max(0.001, Math.Abs((scaleY ?? (scaleX ?? 1.0)) * ExportOptions.FeetToMeters));
             // The key includes every mapping value; "R" round-trips doubles. One file with
             // different mappings is cached separately, but all such entries share Key = path.
-            var cacheKey = path + "|" + localWidth.ToString("R") + "|" + localHeight.ToString("R") + "|"
+            var cacheKey = path + "|" + repeatWidthM.ToString("R") + "|" + repeatHeightM.ToString("R") + "|"
                 + (offsetX ?? 0).ToString("R") + "|" + (offsetY ?? 0).ToString("R")
                 + "|" + (angle ?? 0).ToString("R");
             // The lock covers only the lookup and the store. Two callers missing the same key can
@@ -253,11 +253,11 @@ namespace RevitLiteShare.Export
                     Key = path,
                     Data = data,
                     MimeType = mime,
-                    ScaleXM = localWidth,
-                    ScaleYM = localHeight,
+                    ScaleXM = repeatWidthM,
+                    ScaleYM = repeatHeightM,
                     // 偏移从英尺换算成米，再按贴图重复一次的尺寸归一化。
-                    OffsetX = (offsetX ?? 0) * 0.3048 / localWidth,
-                    OffsetY = (offsetY ?? 0) * 0.3048 / localHeight,
+                    OffsetX = (offsetX ?? 0) * ExportOptions.FeetToMeters / repeatWidthM,
+                    OffsetY = (offsetY ?? 0) * ExportOptions.FeetToMeters / repeatHeightM,
                     AngleRadians = (angle ?? 0) * Math.PI / 180
                 };
                 lock (TextureCache)

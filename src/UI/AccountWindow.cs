@@ -141,15 +141,15 @@ namespace RevitLiteShare.UI
             var sellable = MiniJson.GetArray(json, "sellable") ?? new List<object>();
             foreach (var o in sellable)
             {
-                int mm = MiniJson.GetIntFrom(o, "maxModels", 0);
-                int st = MiniJson.GetIntFrom(o, "maxStorageMb", 0);
-                int dv = MiniJson.GetIntFrom(o, "maxDevices", 0);
+                int maxModels = MiniJson.GetIntFrom(o, "maxModels", 0);
+                int maxStorageMb = MiniJson.GetIntFrom(o, "maxStorageMb", 0);
+                int maxDevices = MiniJson.GetIntFrom(o, "maxDevices", 0);
                 _plans.Add(new PlanRow
                 {
                     Key = MiniJson.GetStringFrom(o, "key") ?? "",
                     Name = MiniJson.GetStringFrom(o, "name") ?? "",
                     PriceText = "¥" + MiniJson.GetIntFrom(o, "priceYuan", 0) + " / 年",
-                    Desc = $"{mm} 个模型 · {st / 1024.0:0.#} GB 空间 · {dv} 台设备"
+                    Desc = $"{maxModels} 个模型 · {maxStorageMb / 1024.0:0.#} GB 空间 · {maxDevices} 台设备"
                 });
             }
         }
@@ -269,8 +269,8 @@ namespace RevitLiteShare.UI
         {
             if ((sender as Button)?.Tag is not OrderRow row || string.IsNullOrEmpty(row.Id) || _api == null) return;
             // The warning text depends on the raw status string of the row.
-            string note = row.Status == "pending" ? "这笔待付款订单会同时取消，之后可以重新下单。" : "订单会从你的记录中移除；已经开通的授权不会受影响。";
-            if (MessageBox.Show(this, $"删除「{row.Title}」？\n\n{note}", "删除订单", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            string warning = row.Status == "pending" ? "这笔待付款订单会同时取消，之后可以重新下单。" : "订单会从你的记录中移除；已经开通的授权不会受影响。";
+            if (MessageBox.Show(this, $"删除「{row.Title}」？\n\n{warning}", "删除订单", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
             try
             {
                 await _api.DeleteOrderAsync(row.Id);

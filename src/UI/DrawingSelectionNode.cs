@@ -12,14 +12,14 @@ namespace RevitLiteShare.UI
         {
             System.Collections.Generic.List<DrawingSelectionNode> result = [];
             bool partial = false;
-            System.Collections.Generic.List<View> input = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Where(DrawingExporter.Supported).ToList();
+            System.Collections.Generic.List<View> views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Where(DrawingExporter.Supported).ToList();
             foreach (bool sheets in new[] { false, true })
             {
                 DrawingSelectionNode root = new(sheets ? "图纸" : "视图");
                 BrowserOrganization org = null;
                 try { org = sheets ? BrowserOrganization.GetCurrentBrowserOrganizationForSheets(doc) : BrowserOrganization.GetCurrentBrowserOrganizationForViews(doc); }
                 catch (System.Exception ex) { partial = true; Util.Diag.Log(ex, "读取项目浏览器组织"); }
-                foreach (View view in input.Where(v => v is ViewSheet == sheets).OrderBy(v => v.Name, System.StringComparer.CurrentCultureIgnoreCase))
+                foreach (View view in views.Where(v => v is ViewSheet == sheets).OrderBy(v => v.Name, System.StringComparer.CurrentCultureIgnoreCase))
                 {
                     System.Collections.Generic.List<string> path = [];
                     // If the folder lookup throws, any partial path is dropped and the view is put

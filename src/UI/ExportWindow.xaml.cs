@@ -39,7 +39,7 @@ namespace RevitLiteShare.UI
         private bool _closeAfterCancel;
         private long _lastCancelPumpTicks;
 
-        // ---- 皮肤（策划案 §1.1）----
+        // ---- 皮肤 ----
         private readonly bool _layered;
 
         /// <summary>打开插件先展示的皮肤 key：true = 渲染模型导出，false = dallanor-轻量化（默认）。</summary>
@@ -78,7 +78,7 @@ namespace RevitLiteShare.UI
             _revitVersion = revitVersion;
             _settings = AppSettings.Load();
 
-            // 主题要在首帧前绑好皮肤资源（策划案 §1.4）。
+            // 主题要在首帧前绑好皮肤资源。
             Chrome.ApplyPalette(this, IsDarkTheme());
 
             _layered = Chrome.PrepareBeforeShow(this);
@@ -108,14 +108,14 @@ namespace RevitLiteShare.UI
             AllowDownloadBox.IsChecked = _settings.AllowDownload;
             DownloadPwPanel.Visibility = _settings.AllowDownload ? Visibility.Visible : Visibility.Collapsed;
 
-            // 模板事件绑定晚于首帧（策划案 §7.4）
+            // 模板事件绑定晚于首帧
             Dispatcher.BeginInvoke(new Action(() => SyncPasswordPlaceholder(PasswordBox2)), DispatcherPriority.Loaded);
 
             // A stored session is reused only when it is usable, not account-only, and inside the
             // offline window. Otherwise the login page is shown.
             if (_settings.HasUsableSession && !_settings.AccountOnly && _settings.WithinOfflineWindow)
             {
-                // 已登录：直接进入导出设置（策划案 §5.1）
+                // 已登录：直接进入导出设置
                 _api = new ShareApiClient(_settings.ServerUrl);
                 _api.SetToken(_settings.Token);
                 LoadUnitsAndShowSetup();
@@ -170,11 +170,11 @@ namespace RevitLiteShare.UI
             LoginError.Visibility = Visibility.Collapsed;
             TitleText.Text = ExportTitle;
             ShowPanel(LoginPanel);
-            // WPF 没有原生占位提示，空账号进窗就光标落在账号框；说明/错误提示留空（策划案 §4）。
+            // WPF 没有原生占位提示，空账号进窗就光标落在账号框；说明/错误提示留空。
             if (string.IsNullOrEmpty(UsernameBox.Text)) UsernameBox.Focus(); else PasswordBox2.Focus();
         }
 
-        /// <summary>会话在导出途中过期（阶段④/上传时）：清掉会话，回到登录页重新登录（策划案 §4.3）。</summary>
+        /// <summary>会话在导出途中过期（上传时）：清掉会话，回到登录页重新登录。</summary>
         private void HandleAuthFailure(ApiException ex)
         {
             // Drops both the saved session and the live client, so the next action has to log in
@@ -196,7 +196,7 @@ namespace RevitLiteShare.UI
 
         /// <summary>
         /// 深色密码框的占位提示：PasswordBox 没法用 Password 绑定到提示层的 Visibility，
-        /// 只能在输入变化时手动同步（策划案 §3.3）。
+        /// 只能在输入变化时手动同步。
         /// </summary>
         private void SyncPasswordPlaceholder(PasswordBox box)
         {
@@ -212,7 +212,7 @@ namespace RevitLiteShare.UI
             SyncPasswordPlaceholder(sender as PasswordBox);
         }
 
-        // 高级：服务器设置默认收起（策划案 §3.4）
+        // 高级：服务器设置默认收起
         private void OnToggleServer(object sender, RoutedEventArgs e)
         {
             bool show = ServerPanel.Visibility != Visibility.Visible;
@@ -433,7 +433,7 @@ namespace RevitLiteShare.UI
 
         private void OnBackToLogin(object sender, RoutedEventArgs e) => ShowLogin(null);
 
-        /// <summary>读套餐：看是否开放注册、试用额度文案、注册验证怎么做（策划案 §11.2）。</summary>
+        /// <summary>读套餐：看是否开放注册、试用额度文案、注册验证怎么做。</summary>
         private async System.Threading.Tasks.Task LoadRegisterOptionsAsync()
         {
             // Both verify rows stay hidden and the button disabled until the plan loads. If
@@ -477,15 +477,15 @@ namespace RevitLiteShare.UI
                 using (var api = new ShareApiClient((ServerBox.Text ?? "").Trim()))
                 {
                     var result = await api.RequestCaptchaAsync().ConfigureAwait(true);
-                    // Item2 is the id paired with this image. It is sent back with the typed text
+                    // CaptchaId is the id paired with this image. It is sent back with the typed text
                     // when registering.
-                    _verifyId = result.Item2;
+                    _verifyId = result.CaptchaId;
                     var bmp = new BitmapImage();
                     bmp.BeginInit();
                     // OnLoad decodes during EndInit, so the stream is not needed afterwards.
                     // Freeze makes the image immutable.
                     bmp.CacheOption = BitmapCacheOption.OnLoad;
-                    bmp.StreamSource = new MemoryStream(result.Item1);
+                    bmp.StreamSource = new MemoryStream(result.Image);
                     bmp.EndInit();
                     bmp.Freeze();
                     CaptchaImage.Source = bmp;
@@ -575,7 +575,7 @@ namespace RevitLiteShare.UI
             {
                 using (var api = new ShareApiClient((ServerBox.Text ?? "").Trim()))
                     await api.RegisterAsync(phone, pass, company, verifyId, typed).ConfigureAwait(true);
-                // 注册成功回登录页，账号预填（策划案 §4.1 第 270-273 行）
+                // 注册成功回登录页，账号预填
                 UsernameBox.Text = phone;
                 PasswordBox2.Password = pass;
                 ShowLogin("注册成功，已开通试用。首次登录会提示绑定当前设备；每台电脑只能领取一次免费试用。");
@@ -654,7 +654,7 @@ namespace RevitLiteShare.UI
 
                 if (result.AccountOnly)
                 {
-                    // 登录了但套餐未开通（策划案 §4.1 第 224-225 行）
+                    // 登录了但套餐未开通
                     ShowLoginError((result.AuthorizationMessage ?? "当前账号需开通套餐") + "。开通后请重新登录。");
                     new AccountWindow { Owner = this }.ShowDialog();
                     return;
@@ -664,7 +664,7 @@ namespace RevitLiteShare.UI
             }
             catch (ApiException ex)
             {
-                // 超时一般是地址不对导致连不上，自动展开服务器设置方便改（策划案 §0.6.2）
+                // 超时一般是地址不对导致连不上，自动展开服务器设置方便改
                 ShowLoginError(ex.Message);
                 // Only a timeout expands the server panel. Non-API exceptions below always expand
                 // it.
@@ -704,7 +704,7 @@ namespace RevitLiteShare.UI
 
         /// <summary>
         /// 构建「待导出」列表：当前文件本身 + 所有链接模型，并读标高清单。
-        /// 默认全部勾选（策划案 §5.2 / 方案 §9.3）。
+        /// 默认全部勾选。
         /// </summary>
         private void LoadUnitsAndShowSetup()
         {
@@ -984,8 +984,8 @@ namespace RevitLiteShare.UI
                         // drawing is then listed as not attached.
                         _drawingResult.Drawings.Clear();
                         _drawingResult.Warnings.Add("图纸附加失败，已保留完整三维模型：" + drawingEx.Message);
-                        foreach (var failed in _drawingRows.Where(r => r.Selected == true))
-                            _drawingResult.Warnings.Add("· 本次未附加：" + failed.Name);
+                        foreach (var drawing in _drawingRows.Where(r => r.Selected == true))
+                            _drawingResult.Warnings.Add("· 本次未附加：" + drawing.Name);
                         Diag.Log(drawingEx, "图纸阶段保底分享");
                     }
                     // The report is saved whether drawing export succeeded or fell back.
@@ -1082,7 +1082,7 @@ namespace RevitLiteShare.UI
         }
 
         /// <summary>二维码地址优先拼当前配置的服务器地址 —— 工地掏手机扫码时，绝不能
-        /// 把「我这边能通的地址」当成人人都扫得到的地址（策划案 §5.8 第 461 行）。</summary>
+        /// 把「我这边能通的地址」当成人人都扫得到的地址。</summary>
         private string ResolveQrUrl(ShareResult share)
         {
             // The server-relative QR path is joined to the configured server with trailing slashes
@@ -1092,8 +1092,8 @@ namespace RevitLiteShare.UI
             return share?.QrUrl;
         }
 
-        /// <summary>二维码是整张 PNG，本身就带白底；拿到即上屏，失败就静默不显示
-        /// （策划案 §5.8 第 444-447 行）。超时设得短一些。</summary>
+        /// <summary>二维码是整张 PNG，本身就带白底；拿到即上屏，失败就静默不显示。
+        /// 超时设得短一些。</summary>
         private async void LoadQrAsync(string qrUrl)
         {
             // 新一轮分享一拿到结果就要把上一轮的图清掉再重新拉，免得新链接配着上一次的二维码。
@@ -1208,24 +1208,24 @@ namespace RevitLiteShare.UI
             if (failed.Count > 0)
                 notes.Add("以下模型未能导出：\n" + string.Join("\n", failed.Select(x => "· " + x.Unit.Name + "：" + x.Error)));
             // 取不到几何的构件按类别汇总。
-            var pending = new Dictionary<string, int>();
+            var noGeometryByCategory = new Dictionary<string, int>();
             foreach (var u in usable)
                 if (u.NoGeometryByCategory != null)
                     foreach (var kv in u.NoGeometryByCategory)
                     {
-                        pending.TryGetValue(kv.Key, out int have);
-                        pending[kv.Key] = have + kv.Value;
+                        noGeometryByCategory.TryGetValue(kv.Key, out int have);
+                        noGeometryByCategory[kv.Key] = have + kv.Value;
                     }
-            if (pending.Count > 0)
+            if (noGeometryByCategory.Count > 0)
             {
                 // 按数量倒序，取前 5 类 —— 全列出来弹窗会长到屏幕外。
-                var top = pending.OrderByDescending(kv => kv.Value).Take(5).Select(kv => kv.Key + " " + kv.Value);
-                notes.Add("有 " + pending.Values.Sum().ToString("N0") + " 个构件取不到任何几何：" + string.Join("、", top)
+                var top = noGeometryByCategory.OrderByDescending(kv => kv.Value).Take(5).Select(kv => kv.Key + " " + kv.Value);
+                notes.Add("有 " + noGeometryByCategory.Values.Sum().ToString("N0") + " 个构件取不到任何几何：" + string.Join("、", top)
                     + "。某一类几乎全军覆没时，多半是这类族在当前详细程度下只有符号表示。");
             }
-            int selSubRegions = usable.Sum(x => x.RecoveredSiteSubRegions);
-            if (selSubRegions > 0)
-                notes.Add("已从母地形表面恢复 " + selSubRegions.ToString("N0") + " 个链接模型中的地形子面域。");
+            int recoveredSubRegions = usable.Sum(x => x.RecoveredSiteSubRegions);
+            if (recoveredSubRegions > 0)
+                notes.Add("已从母地形表面恢复 " + recoveredSubRegions.ToString("N0") + " 个链接模型中的地形子面域。");
             int missingSubRegions = usable.Sum(x => x.MissingSiteSubRegions);
             if (missingSubRegions > 0)
                 notes.Add("仍有 " + missingSubRegions.ToString("N0") + " 个地形子面域无法读取几何；请把诊断信息发给供应商继续定位。");

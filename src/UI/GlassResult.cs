@@ -1,8 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Effects;
-using System.Windows.Interop;
-
 namespace RevitLiteShare.UI
 {
     /// <summary>
