@@ -166,7 +166,7 @@ namespace RevitLiteShare.Export
                     {
                         double local = total > 0 ? (double)done / total : 0;
                         onProgress?.Invoke($"正在打包「{unit.Name}」", slot + span * (0.7 + 0.3 * local));
-                    }, new[] { options.OriginOffset.X * 0.3048, options.OriginOffset.Y * 0.3048, options.OriginOffset.Z * 0.3048 },
+                    }, new[] { options.OriginOffset.X * ExportOptions.FeetToMeters, options.OriginOffset.Y * ExportOptions.FeetToMeters, options.OriginOffset.Z * ExportOptions.FeetToMeters },
                        options.Level.ToString(), options.RenderByDefault);
                     pack.Stop();
                     result.PackSeconds = pack.Elapsed.TotalSeconds;

@@ -94,7 +94,7 @@ namespace RevitLiteShare.Format
             if (blocks.Count == 0)
                 throw new InvalidOperationException("所有构件都没有可用几何");
 
-            byte[] nodeCbor = ZLibUtil.Compress(BuildSpatialIndex(modelName, storeys, originOffsetM,
+            byte[] nodeZlib = ZLibUtil.Compress(BuildSpatialIndex(modelName, storeys, originOffsetM,
                 exportLevel, renderByDefault));
             byte[] propsRaw = BuildProperties(elements);
             byte[] propsStored = propsRaw.Length > PropertyCompressThreshold
@@ -102,7 +102,7 @@ namespace RevitLiteShare.Format
             byte[] annosRaw = Encoding.UTF8.GetBytes("[]");
 
             long nodeOffset = HeaderSize;
-            long nodeLength = nodeCbor.Length;
+            long nodeLength = nodeZlib.Length;
             long blockTableOffset = nodeOffset + nodeLength;
             long blockTableLength = blocks.Count * (long)BlockEntrySize;
             long dataOffset = blockTableOffset + blockTableLength;
@@ -146,7 +146,7 @@ namespace RevitLiteShare.Format
                 int used = 5 + 4 + 4 + 8 * 10;
                 bw.Write(new byte[HeaderSize - used]);
 
-                bw.Write(nodeCbor);
+                bw.Write(nodeZlib);
 
                 foreach (var b in blocks)
                 {
@@ -225,24 +225,24 @@ namespace RevitLiteShare.Format
 
         private static List<Storey> GroupByStorey(IList<ElementGeometry> elements)
         {
-            var by = new Dictionary<string, Storey>(StringComparer.Ordinal);
-            var list = new List<Storey>();
+            var storeysByName = new Dictionary<string, Storey>(StringComparer.Ordinal);
+            var storeys = new List<Storey>();
             foreach (var e in elements)
             {
                 // Elements with a blank level name share one fallback storey.
                 string name = string.IsNullOrWhiteSpace(e.LevelName) ? "未分类" : e.LevelName;
-                if (!by.TryGetValue(name, out var st))
+                if (!storeysByName.TryGetValue(name, out var st))
                 {
                     // Ids follow first-seen order, so after the elevation sort they need not be in
                     // sequence. Elevation comes from the first element seen on that level.
-                    st = new Storey { Id = "S" + list.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Name = name, Elevation = e.LevelElevationM };
-                    by[name] = st;
-                    list.Add(st);
+                    st = new Storey { Id = "S" + storeys.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), Name = name, Elevation = e.LevelElevationM };
+                    storeysByName[name] = st;
+                    storeys.Add(st);
                 }
                 st.Elements.Add(e);
             }
             // OrderBy is stable, so storeys at equal elevation keep first-seen order.
-            return list.OrderBy(s => s.Elevation).ToList();
+            return storeys.OrderBy(s => s.Elevation).ToList();
         }
 
         private static IEnumerable<List<ElementGeometry>> BuildSpatialSlices(IList<ElementGeometry> elements)

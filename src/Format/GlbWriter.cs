@@ -202,8 +202,8 @@ namespace RevitLiteShare.Format
 
                 // The key uses round-trip "R" text with invariant culture, so equal floats always
                 // give the same key. Colour values are clamped to [0,1] first.
-                string matName = MaterialKey(p.R, p.G, p.B, p.A, textureIdx);
-                if (!matIndex.TryGetValue(matName, out int matI))
+                string matKey = MaterialKey(p.R, p.G, p.B, p.A, textureIdx);
+                if (!matIndex.TryGetValue(matKey, out int matI))
                 {
                     matI = materials.Count;
                     // Stored alpha is clamped to [0.08, 1]: 0 becomes 0.08 and 1.3 becomes 1. RGB
@@ -216,7 +216,7 @@ namespace RevitLiteShare.Format
                         A = Math.Max(0.08f, Math.Min(1f, p.A)),
                         TextureIndex = textureIdx,
                     });
-                    matIndex[matName] = matI;
+                    matIndex[matKey] = matI;
                 }
 
                 // There is one mesh per geometry/material pair. Repeats with the same material
